@@ -5,7 +5,7 @@ using FineShift.Infrastructure.Data;
 
 namespace FineShift.UI
 {
-    public partial class App : Application
+    public partial class App : System.Windows.Application
     {
         public static FineShiftDbContext DbContext { get; private set; } = null!;
 

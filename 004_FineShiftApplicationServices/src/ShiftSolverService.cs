@@ -1374,7 +1374,7 @@ namespace FineShift.Application.Services
                 CpSolverStatus status;
                 try
                 {
-                    status = solver.Solve(model);
+                    status = solver.Solve(model, onProgress == null ? null : new ProgressCallback(onProgress));
                 }
                 finally
                 {
@@ -1421,6 +1421,21 @@ namespace FineShift.Application.Services
                 }
 
                 return (status, bestScore, work, solver, results);
+            }
+        }
+
+        /// <summary>
+        /// Reports each better solution CP-SAT finds: its penalty and the branches searched so far.
+        /// </summary>
+        private class ProgressCallback : CpSolverSolutionCallback
+        {
+            private readonly Action<SolverProgressInfo> _onProgress;
+
+            public ProgressCallback(Action<SolverProgressInfo> onProgress) => _onProgress = onProgress;
+
+            public override void OnSolutionCallback()
+            {
+                _onProgress(new SolverProgressInfo { PenaltyScore = (long)ObjectiveValue(), Branches = NumBranches() });
             }
         }
 

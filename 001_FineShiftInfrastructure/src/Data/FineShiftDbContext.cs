@@ -10,6 +10,7 @@ namespace FineShift.Infrastructure.Data
     /// EF6 context over a local SQLite file. The schema is created and upgraded by EnsureCreated
     /// rather than by EF, so table and column names here must match the SQL in that method.
     /// </summary>
+    [DbConfigurationType(typeof(SQLiteDbConfiguration))]
     public class FineShiftDbContext : DbContext
     {
         /// <summary>

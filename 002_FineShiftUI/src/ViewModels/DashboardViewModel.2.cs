@@ -1,6 +1,5 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using FineShift.Application.Interfaces;
 using FineShift.Application.Services;
 using FineShift.Core.Entities;
 using FineShift.Infrastructure.Data;
@@ -11,7 +10,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
-using FineShift.UI.Services;
 
 namespace FineShift.UI.ViewModels
 {

@@ -7,7 +7,6 @@ using MaterialDesignThemes.Wpf;
 using FineShift.Application.Services;
 using FineShift.Core.Entities;
 using FineShift.Infrastructure.Data;
-using FineShift.UI.Services;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 

@@ -5,6 +5,17 @@ using CommunityToolkit.Mvvm.ComponentModel;
 namespace FineShift.UI.ViewModels
 {
     /// <summary>
+    /// How a cell's shift stands against that staff member's request for the day.
+    /// </summary>
+    public enum HopeFulfillmentStatus
+    {
+        None,
+        Fulfilled,
+        UnfulfilledRequired,
+        UnfulfilledOptional
+    }
+
+    /// <summary>
     /// 集計列に表示する名称と件数を保持する集計アイテム
     /// </summary>
     public partial class SummaryCountItem : ObservableObject

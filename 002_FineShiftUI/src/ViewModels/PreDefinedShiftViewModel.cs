@@ -5,7 +5,6 @@ using System.Linq;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using FineShift.Core.Entities;
-using FineShift.Core.Services;
 using FineShift.UI.Views;
 
 namespace FineShift.UI.ViewModels

@@ -13,7 +13,7 @@ namespace FineShift.UI.ViewModels
 {
     public partial class ShiftTypeViewModel : ObservableObject
     {
-        public ObservableCollection<ShiftTypeSelectionItem> ForbiddenShiftTypeCheckItems { get; } = new();
+        public ObservableCollection<ShiftTypeCheckItem> ForbiddenShiftTypeCheckItems { get; } = new();
         public ObservableCollection<DepartmentSelectionItem> AvailableDepartments { get; } = new();
 
         public ShiftTypeViewModel()
@@ -93,7 +93,7 @@ namespace FineShift.UI.ViewModels
             ForbiddenShiftTypeCheckItems.Clear();
             foreach (var st in list)
             {
-                ForbiddenShiftTypeCheckItems.Add(new ShiftTypeSelectionItem
+                ForbiddenShiftTypeCheckItems.Add(new ShiftTypeCheckItem
                 {
                     Id = st.Id,
                     Name = st.Name

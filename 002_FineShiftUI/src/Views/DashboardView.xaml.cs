@@ -442,8 +442,8 @@ namespace FineShift.UI.Views
                 return status switch
                 {
                     HopeFulfillmentStatus.Fulfilled => _fulfilledBrush,
-                    HopeFulfillmentStatus.Critical => _criticalBrush,
-                    HopeFulfillmentStatus.Warn => _warnBrush,
+                    HopeFulfillmentStatus.UnfulfilledRequired => _criticalBrush,
+                    HopeFulfillmentStatus.UnfulfilledOptional => _warnBrush,
                     _ => Brushes.Transparent
                 };
             }
@@ -473,8 +473,8 @@ namespace FineShift.UI.Views
                 return status switch
                 {
                     HopeFulfillmentStatus.Fulfilled => Brushes.White,
-                    HopeFulfillmentStatus.Critical => _criticalFgBrush,
-                    HopeFulfillmentStatus.Warn => _warnFgBrush,
+                    HopeFulfillmentStatus.UnfulfilledRequired => _criticalFgBrush,
+                    HopeFulfillmentStatus.UnfulfilledOptional => _warnFgBrush,
                     _ => Brushes.Transparent
                 };
             }
