@@ -224,10 +224,10 @@ namespace FineShift.UI.Views
                 var must = new MenuItem { Header = $"◎ 絶対（{abbr}）" };
                 // The lambda closes over this loop's shiftType, so each item records its own shift
                 // Id.
-                must.Click += (s, e) => cell.SetHope(shiftType.Id, abbr ?? "", isMust: true);
+                must.Click += (s, e) => cell.SetHope(shiftType.Id, abbr ?? "", isRequired: true);
 
                 var want = new MenuItem { Header = $"〇 できれば（{abbr}）" };
-                want.Click += (s, e) => cell.SetHope(shiftType.Id, abbr ?? "", isMust: false);
+                want.Click += (s, e) => cell.SetHope(shiftType.Id, abbr ?? "", isRequired: false);
 
                 parentMenu.Items.Add(must);
                 parentMenu.Items.Add(want);
