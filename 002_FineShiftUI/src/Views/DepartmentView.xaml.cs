@@ -5,7 +5,7 @@ namespace FineShift.UI.Views
     public partial class DepartmentView : UserControl
     {
         /// <summary>
-        /// Placeholder view whose layout holds only an empty Grid.
+        /// The list and edit form are bound in XAML to DepartmentViewModel.
         /// </summary>
         public DepartmentView()
         {

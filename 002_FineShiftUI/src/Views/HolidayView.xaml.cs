@@ -5,7 +5,7 @@ namespace FineShift.UI.Views
     public partial class HolidayView : UserControl
     {
         /// <summary>
-        /// Placeholder view whose layout holds only an empty Grid.
+        /// The list and edit form are bound in XAML to HolidayViewModel.
         /// </summary>
         public HolidayView()
         {
