@@ -192,17 +192,11 @@ namespace FineShift.UI.ViewModels
                 await App.DbContext.SaveChangesAsync();
 
                 // ---------------------------------------------------------
-                // 3. キャッシュを更新する
+                // 3. 案を再評価して画面を更新する
                 // ---------------------------------------------------------
-                var deptId = SelectedDepartmentId;
-                var selYear = SelectedYear;
-                var selMonth = SelectedMonth;
-                // The refresh runs off the UI thread so the grid stays responsive, but it uses the
-                // same shared App.DbContext.
-                await Task.Run(() =>
-                {
-                    App.RefreshCacheFor(deptId, selYear, selMonth);
-                });
+                // The check runs off the UI thread on its own context, so the grid stays
+                // responsive.
+                await RecalculateHistoryEvaluationAsync(historyId, date, staffId);
             }
             catch (Exception ex)
             {

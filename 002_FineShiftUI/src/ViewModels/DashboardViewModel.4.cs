@@ -44,7 +44,7 @@ public partial class DashboardViewModel : ObservableObject
                 $"保存件数が上限（5件）に達しています。\n\n新規生成を実行すると、最も古い「{oldestCandidate.Label}」（未ロック）が自動的に削除されますが、よろしいですか？",
                 "続行する",
                 "キャンセル",
-                isDestructive: true);
+                isDanger: true);
             if (!deleteConfirmed)
             {
                 StatusMessage = "勤務表の生成をキャンセルしました。";
@@ -117,7 +117,7 @@ public partial class DashboardViewModel : ObservableObject
                 warnMessage,
                 "計算を続行する",
                 "キャンセル",
-                isDestructive: false);
+                isDanger: false);
             if (!confirmed)
             {
                 StatusMessage = "人員プールの不足・余裕警告により、生成をキャンセルしました。";
@@ -156,6 +156,9 @@ public partial class DashboardViewModel : ObservableObject
                 var elapsed = _stopwatch.Elapsed.TotalSeconds;
                 ElapsedSeconds = (int)elapsed;
                 ElapsedDisplay = System.TimeSpan.FromSeconds(elapsed).ToString(@"mm\:ss");
+                // With a time limit the bar shows the share of it used, capped at 99 until the
+                // solver returns; without one the bar is indeterminate.
+                if (timeLimit < 100000.0) ProgressPercentage = Math.Min(99.0, elapsed / timeLimit * 100);
             }
         };
         _elapsedTimer.Start();
@@ -175,58 +178,37 @@ public partial class DashboardViewModel : ObservableObject
             DateTime lastUpdateTime = DateTime.MinValue;
             object progressLock = new object();
 
-            // Called from the solver's worker thread; the lock and 250 ms throttle limit how often
-            // the UI thread is blocked by Dispatcher.Invoke, while the first and final reports
-            // always get through.
+            // Called from the solver's worker thread on each better solution it finds; the lock
+            // and 250 ms throttle limit how often the UI thread is blocked by Dispatcher.Invoke,
+            // while the first report always gets through. Elapsed time and the bar follow the
+            // stopwatch in the timer above.
             Action<FineShift.Application.Services.SolverProgressInfo> onProgress = info =>
             {
                 lock (progressLock)
                 {
                     DateTime now = DateTime.Now;
-                    if (info.Iteration == 0 ||
-                        info.IsFinished ||
-                        (now - lastUpdateTime).TotalMilliseconds >= 250)
+                    if ((now - lastUpdateTime).TotalMilliseconds >= 250)
                     {
                         lastUpdateTime = now;
 
                         App.Current.Dispatcher.Invoke(() =>
                         {
-                            ModalStatusMessage = info.Message;
-
-                            // With a time limit the bar shows the compliance rate; without one it
-                            // stays at 0 because the bar is indeterminate.
-                            if (timeLimit < 100000.0)
-                            {
-                                if (info.Iteration == 0)
-                                {
-                                    ProgressPercentage = 0;
-                                }
-                                else
-                                {
-                                    ProgressPercentage = info.ComplianceRate;
-                                    ElapsedSeconds = (int)info.ElapsedSeconds;
-                                }
-                            }
-                            else
-                            {
-                                ElapsedSeconds = (int)info.ElapsedSeconds;
-                                ProgressPercentage = 0;
-                            }
+                            ModalStatusMessage = $"より良い解を発見しました（ペナルティ: {info.PenaltyScore}pt / 探索分岐数: {info.Branches}）";
                         });
                     }
                 }
             };
 
-            // The solver runs off the UI thread; results and penaltyScore are captured because an
-            // out parameter cannot leave the lambda directly.
+            // The solver runs off the UI thread; results and penaltyScore are taken from the tuple
+            // it returns, and the cancel button stops it through _isGenerationCancelled.
             await System.Threading.Tasks.Task.Run(() =>
             {
-                results = _shiftService.Generate(startDate, daysInMonth,
-                    staffList, shiftTypes, demands,
-                    staffShiftLimitRules, allStaffHolidayRules, consecutiveLimitRules, holidays,
-                    departmentMonthlyHolidays, preDefines, fairnessRules,
-                    skillMixRules, sequenceRules, nextDayRules, staffConstraints,
-                    prevData, combinationRules, onProgress, out penaltyScore);
+                (results, penaltyScore) = new FineShift.Application.Services.ShiftSolverService().Generate(startDate, daysInMonth,
+                    staffList, shiftTypes, demands, prevData, preDefines, holidays,
+                    combinationRules, staffConstraints, skillMixRules,
+                    departmentMonthlyHolidays, staffShiftLimitRules, allStaffHolidayRules,
+                    consecutiveLimitRules, fairnessRules, sequenceRules, nextDayRules,
+                    timeLimit, () => _isGenerationCancelled, onProgress);
             });
 
             // Null or empty results are treated as an infeasible model; nothing is saved and the

@@ -1,6 +1,8 @@
 using System;
 using System.Linq;
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Data.Entity;
 using System.Threading.Tasks;
 using System.Windows;
 using MaterialDesignThemes.Wpf;
@@ -16,7 +18,15 @@ namespace FineShift.UI.ViewModels
     {
         // 進捗計算用タイマー
         private System.Diagnostics.Stopwatch _stopwatch = new System.Diagnostics.Stopwatch();
-        private System.Windows.Threading.DispatcherTimer _timer;
+        private System.Windows.Threading.DispatcherTimer? _elapsedTimer;
+        /// <summary>
+        /// Set by the cancel button on the UI thread and read by the solver on its worker thread.
+        /// </summary>
+        private volatile bool _isGenerationCancelled;
+
+        // 直近のルールチェック結果（違反詳細ダイアログと不足日の表示用）
+        private List<RuleViolationAlert> _currentAlerts = new List<RuleViolationAlert>();
+        private HashSet<DateTime> _demandShortfallDates = new HashSet<DateTime>();
         /// <summary>
         /// Set once in finally. It keeps fractions of a second.
         /// </summary>
@@ -39,7 +49,49 @@ namespace FineShift.UI.ViewModels
         [ObservableProperty] private string _modalStatusMessage;
         [ObservableProperty] private double _progressPercentage;
         [ObservableProperty] private bool _isIndeterminateProgress = true;
- 
+
+        [ObservableProperty] private string _statusMessage = string.Empty;
+        [ObservableProperty] private long _penaltyScore;
+        [ObservableProperty] private bool _isAdopted;
+        [ObservableProperty] private bool _isGenerating;
+        [ObservableProperty] private bool _isGenerationFinished;
+        [ObservableProperty] private bool _isGenerationModalOpen;
+        [ObservableProperty] private string _completionTitle = string.Empty;
+        [ObservableProperty] private string _completionSummary = string.Empty;
+
+        public ObservableCollection<Department> AvailableDepartments { get; } = new();
+
+        /// <summary>
+        /// Three years: last year, this year and next year.
+        /// </summary>
+        public List<int> YearList { get; } = Enumerable.Range(DateTime.Today.Year - 1, 3).ToList();
+        public List<int> MonthList { get; } = Enumerable.Range(1, 12).ToList();
+
+        /// <summary>
+        /// 計算モード。GetSolveTimeLimitSeconds が各モードの制限時間を返す。
+        /// </summary>
+        public List<string> SolveModes { get; } = new() { "高速モード（30秒）", "標準モード（2分）", "精密モード（10分）", "無制限モード（中断まで）" };
+
+        /// <summary>
+        /// 100000 s or more means unlimited: the run ends only when the solver proves the best
+        /// roster or the user cancels.
+        /// </summary>
+        private double GetSolveTimeLimitSeconds() => SelectedSolveMode switch
+        {
+            "高速モード（30秒）" => 30,
+            "精密モード（10分）" => 600,
+            "無制限モード（中断まで）" => 100000,
+            _ => 120
+        };
+
+        // 選択中の部署・年月の案（最大5件）
+        public ObservableCollection<ShiftHistory> Histories { get; } = new();
+
+        // CalendarGrid の列見出し（"日\n曜日"）と集計列見出し、行データ
+        [ObservableProperty] private ObservableCollection<string> _dayHeaders = new();
+        [ObservableProperty] private ObservableCollection<string> _summaryHeaders = new();
+        [ObservableProperty] private ObservableCollection<ShiftRowItem> _calendarRows = new();
+
         /// <summary>
         /// 現在の選択月
         /// </summary>
@@ -104,12 +156,203 @@ namespace FineShift.UI.ViewModels
                 IsCalendarLocked = true;
                 CalendarLockMessage = "生成された勤務表がありません。";
                 HasEvaluationResult = false;
+                _currentAlerts = new List<RuleViolationAlert>();
                 PenaltyScore = 0;
+                IsAdopted = false;
                 ComplianceRate = 0;
                 CriticalViolationCount = 0;
                 WarnViolationCount = 0;
                 OnPropertyChanged(nameof(CalendarRows));
             }
+        }
+
+        public DashboardViewModel()
+        {
+            SelectedSolveMode = SolveModes[1];
+            LoadData();
+        }
+
+        /// <summary>
+        /// Re-reads the departments, the selection from AppState and the drafts. MainViewModel
+        /// calls this when the page is shown again.
+        /// </summary>
+        public void LoadData()
+        {
+            AvailableDepartments.Clear();
+            foreach (var d in App.DbContext.Departments.OrderBy(d => d.SortOrder).ThenBy(d => d.Id).ToList()) AvailableDepartments.Add(d);
+
+            // Assigns the backing fields directly so the change handlers do not each reload the
+            // drafts; the department from AppState is kept only if it still exists.
+            _selectedYear = AppState.Instance.SelectedYear;
+            _selectedMonth = AppState.Instance.SelectedMonth;
+            if (AppState.Instance.SelectedDepartmentId.HasValue && AvailableDepartments.Any(d => d.Id == AppState.Instance.SelectedDepartmentId.Value))
+            {
+                _selectedDepartmentId = AppState.Instance.SelectedDepartmentId.Value;
+            }
+            else if (AvailableDepartments.Count > 0)
+            {
+                _selectedDepartmentId = AvailableDepartments[0].Id;
+                AppState.Instance.SelectedDepartmentId = _selectedDepartmentId;
+            }
+            OnPropertyChanged(nameof(SelectedYear));
+            OnPropertyChanged(nameof(SelectedMonth));
+            OnPropertyChanged(nameof(SelectedDepartmentId));
+
+            BuildDayHeaders();
+            LoadHistories();
+        }
+
+        /// <summary>
+        /// One "day\nweekday" header per day of the selected month, e.g. "5\n月", which the view
+        /// splits into the two header lines.
+        /// </summary>
+        private void BuildDayHeaders()
+        {
+            var headers = new List<string>();
+            for (int i = 1; i <= DateTime.DaysInMonth(SelectedYear, SelectedMonth); i++)
+            {
+                var d = new DateTime(SelectedYear, SelectedMonth, i);
+                headers.Add($"{i}\n{d:ddd}");
+            }
+            DayHeaders = new ObservableCollection<string>(headers);
+        }
+
+        /// <summary>
+        /// Reads the drafts of the chosen department and month and selects the given id, else the
+        /// draft selected before, else the adopted one, else the first.
+        /// </summary>
+        private void LoadHistories(int? selectHistoryId = null)
+        {
+            var keepId = selectHistoryId ?? SelectedHistory?.Id;
+            var histories = App.DbContext.ShiftHistories
+                .Where(h => h.DepartmentId == SelectedDepartmentId && h.Year == SelectedYear && h.Month == SelectedMonth)
+                .OrderBy(h => h.Label)
+                .ToList();
+
+            // Clearing first makes a re-selected draft load its calendar again.
+            SelectedHistory = null;
+            Histories.Clear();
+            foreach (var h in histories) Histories.Add(h);
+            SelectedHistory = histories.FirstOrDefault(h => h.Id == keepId) ?? histories.FirstOrDefault(h => h.IsAdopted) ?? histories.FirstOrDefault();
+        }
+
+        /// <summary>
+        /// Builds the grid for one draft: a row per staff of the department in SortOrder with the
+        /// stored shifts, request marks and summary counts, then one 【集計】 row per summary
+        /// setting with its per-day counts, and runs the rule check for the figures and shortfall
+        /// days.
+        /// </summary>
+        private void LoadCalendar(int historyId)
+        {
+            var startDate = new DateTime(SelectedYear, SelectedMonth, 1);
+            int daysInMonth = DateTime.DaysInMonth(SelectedYear, SelectedMonth);
+            var endDate = startDate.AddMonths(1);
+
+            var staffList = App.DbContext.Staffs.AsNoTracking().Where(s => s.DepartmentId == SelectedDepartmentId).OrderBy(s => s.SortOrder).ThenBy(s => s.Id).ToList();
+            var staffIds = staffList.Select(s => s.Id).ToList();
+            var shiftTypes = App.DbContext.ShiftTypes.AsNoTracking().ToDictionary(st => st.Id);
+            var results = App.DbContext.ShiftResults.AsNoTracking().Where(r => r.HistoryId == historyId).ToList();
+            var preDefines = App.DbContext.PreDefinedShifts.AsNoTracking()
+                .Where(p => p.Date >= startDate && p.Date < endDate && staffIds.Contains(p.StaffId)).ToList();
+            var summarySettings = App.DbContext.ShiftSummarySettings.AsNoTracking()
+                .Where(s => s.DepartmentId == SelectedDepartmentId)
+                .OrderBy(s => s.SortOrder).ThenBy(s => s.Id)
+                .ToList();
+            // Parsed as ToggleShiftTypeAsync does: malformed or negative ids match no shift type.
+            var summaryTargets = summarySettings.Select(s => s.TargetShiftTypeIds.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries)
+                .Select(idStr => int.TryParse(idStr, out int id) ? id : -1)
+                .Where(id => id >= 0).ToHashSet()).ToList();
+
+            var rows = new List<ShiftRowItem>();
+            foreach (var staff in staffList)
+            {
+                var row = new ShiftRowItem { StaffId = staff.Id, StaffName = staff.Name ?? string.Empty, StaffRoles = staff.Roles ?? string.Empty };
+                for (int day = 1; day <= daysInMonth; day++)
+                {
+                    var cell = new DayCellItem { Date = startDate.AddDays(day - 1) };
+
+                    // Shown as ToggleShiftTypeAsync shows a changed cell: abbreviation, else name,
+                    // and the default colours when the type no longer exists.
+                    var result = results.FirstOrDefault(r => r.StaffId == staff.Id && r.Date.Date == cell.Date);
+                    if (result != null)
+                    {
+                        shiftTypes.TryGetValue(result.ShiftTypeId, out var type);
+                        cell.ShiftTypeId = result.ShiftTypeId;
+                        cell.Abbreviation = type != null ? (!string.IsNullOrEmpty(type.Abbreviation) ? type.Abbreviation : (type.Name ?? "")) : "";
+                        cell.ColorCode = type?.ColorCode ?? "#FF607D8B";
+                        cell.TextColorCode = type?.TextColorCode ?? "#FFFFFFFF";
+                    }
+
+                    // 希望（◎ 絶対 / 〇 できれば）の充足状態とバッジ
+                    var hope = preDefines.FirstOrDefault(p => p.StaffId == staff.Id && p.Date.Date == cell.Date);
+                    if (hope != null && hope.ShiftTypeId > 0)
+                    {
+                        cell.FulfillmentStatus = cell.ShiftTypeId == hope.ShiftTypeId ? HopeFulfillmentStatus.Fulfilled :
+                                                 hope.IsRequired ? HopeFulfillmentStatus.UnfulfilledRequired : HopeFulfillmentStatus.UnfulfilledOptional;
+                        cell.HopeText = hope.IsRequired ? "◎" : "〇";
+                    }
+
+                    row.Days.Add(cell);
+                }
+                row.SummaryCounts = summarySettings.Select((s, i) => new SummaryCountItem { Name = s.Name, Count = row.Days.Count(d => summaryTargets[i].Contains(d.ShiftTypeId)) }).ToList();
+                rows.Add(row);
+            }
+
+            // 集計行: the day cells hold each day's count as text, and the month's total sits in
+            // the row's own summary column, which is how ToggleShiftTypeAsync updates them.
+            var staffRows = rows.ToList();
+            for (int i = 0; i < summarySettings.Count; i++)
+            {
+                var summaryRow = new ShiftRowItem { StaffName = $"【集計】{summarySettings[i].Name}", IsSummaryRow = true };
+                for (int day = 0; day < daysInMonth; day++)
+                {
+                    summaryRow.Days.Add(new DayCellItem { Date = startDate.AddDays(day), Abbreviation = staffRows.Count(r => summaryTargets[i].Contains(r.Days[day].ShiftTypeId)).ToString() });
+                }
+                summaryRow.SummaryCounts = summarySettings.Select((s, j) => new SummaryCountItem { Name = s.Name, Count = j == i ? staffRows.Sum(r => r.SummaryCounts[j].Count) : 0 }).ToList();
+                rows.Add(summaryRow);
+            }
+
+            // The view rebuilds its columns when CalendarRows changes, so the headers are set first.
+            SummaryHeaders = new ObservableCollection<string>(summarySettings.Select(s => s.Name));
+            CalendarRows = new ObservableCollection<ShiftRowItem>(rows);
+
+            ApplyEvaluation(CheckHistory(App.DbContext, historyId, SelectedDepartmentId, SelectedYear, SelectedMonth));
+        }
+
+        private void UpdateLockStatus()
+        {
+            IsCalendarLocked = SelectedHistory?.IsLocked ?? true;
+            CalendarLockMessage = IsCalendarLocked ? "🔒 ロック中のため、勤務表は変更できません。" : "🔓 セルをクリックすると勤務を変更できます。";
+        }
+
+        /// <summary>
+        /// The shifts of the 14 days before the month: the recorded PreviousMonthDatas, and for
+        /// days without a record, the department's adopted draft of the previous month. A null
+        /// context means App.DbContext, a null department the selected one.
+        /// </summary>
+        private List<PreviousMonthData> LoadPreviousMonthData(DateTime startDate, DateTime prevStartDate, List<int> staffIds, FineShiftDbContext? context, int? departmentId = null)
+        {
+            context ??= App.DbContext;
+            int deptId = departmentId ?? SelectedDepartmentId;
+
+            var prevData = context.PreviousMonthDatas.AsNoTracking()
+                .Where(p => staffIds.Contains(p.StaffId) && p.Date >= prevStartDate && p.Date < startDate)
+                .ToList();
+
+            var prevMonth = startDate.AddMonths(-1);
+            var adopted = context.ShiftHistories.AsNoTracking()
+                .FirstOrDefault(h => h.DepartmentId == deptId && h.Year == prevMonth.Year && h.Month == prevMonth.Month && h.IsAdopted);
+            if (adopted != null)
+            {
+                var recorded = prevData.Select(p => (p.StaffId, p.Date.Date)).ToHashSet();
+                var adoptedResults = context.ShiftResults.AsNoTracking()
+                    .Where(r => r.HistoryId == adopted.Id && staffIds.Contains(r.StaffId) && r.Date >= prevStartDate && r.Date < startDate)
+                    .ToList();
+                prevData.AddRange(adoptedResults
+                    .Where(r => !recorded.Contains((r.StaffId, r.Date.Date)))
+                    .Select(r => new PreviousMonthData { StaffId = r.StaffId, Date = r.Date, ShiftTypeId = r.ShiftTypeId }));
+            }
+            return prevData;
         }
 
         #region COMMANDS
@@ -121,153 +364,28 @@ namespace FineShift.UI.ViewModels
         private void CloseGenerationModal() => IsGenerationModalOpen = false;
 
         [RelayCommand]
-        private async Task GenerateAsync()
-        {
-            // Blocks a second run while the modal is open; the flag is cleared only in finally.
-            if (IsGenerationModalOpen) return;
+        private Task GenerateAsync() => GenerateShiftsAsync();
 
-            IsGenerationModalOpen = true;
-            ModalStatusMessage = "Generating schedule...";
-            ProgressPercentage = 0;
-            IsIndeterminateProgress = true;
-            // Reset before each run; the solver reads it through the delegate passed to Generate.
-            _isGenerationCancelled = false;
-            CurrentBranches = 0;
-            CriticalViolationCount = 0;
-            WarnViolationCount = 0;
-            ElapsedSeconds = 0;
-            ElapsedDisplay = "00:00";
-
-            // Throws unless SelectedMonth is 1–12. This happens before the try, so the catch below
-            // does not handle it.
-            var startDate = new DateTime(SelectedYear, SelectedMonth, 1);
-            var nextMonthStart = startDate.AddMonths(1);
-            var daysInMonth = DateTime.DaysInMonth(SelectedYear, SelectedMonth);
-
-            // Time limit of the solver
-            double timeLimit = _context.Constraints.FirstOrDefault()?.TimeLimitSeconds ?? 10;
-
-            var staffList = _context.Set<Staff>().Where(s => s.DepartmentId == SelectedDepartmentId).ToList();
-            // A materialized id list lets Entity Framework translate Contains into an IN clause.
-            var staffIds = staffList.Select(s => s.Id).ToList();
-            var shiftTypes = _context.Set<ShiftType>().ToList();
-            var demands = _context.Set<ShiftDemand>().ToList();
-            var prevData = _context.Set<PreviousMonthData>()
-                .Where(p => staffIds.Contains(p.StaffId) && p.Date < startDate).ToList();
-            var preDefines = _context.Set<PreDefinedShift>()
-                .Where(p => staffIds.Contains(p.StaffId) && p.Date >= startDate && p.Date < nextMonthStart).ToList();
-            var holidays = _context.Set<Holiday>()
-                .Where(h => h.Date >= startDate && h.Date < nextMonthStart).ToList();
-            var combinationRules = _context.Set<CombinationRule>().ToList();
-            var staffConstraints = _context.Set<StaffShiftConstraint>()
-                .Where(c => staffIds.Contains(c.StaffId)).ToList();
-            var allStaffHolidayRules = _context.Set<AllStaffHolidayRule>().ToList();
-            var nextDayRules = _context.Set<ShiftNextDayRule>().ToList();
-
-            _stopwatch.Restart();
-
-            _timer = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromMilliseconds(500) };
-
-            // DispatcherTimer ticks on the UI thread, so the bound properties are set directly. A
-            // new timer is made each run and stopped in finally.
-            _timer.Tick += (s, e) =>
-            {
-                ElapsedSeconds = (int)_stopwatch.Elapsed.TotalSeconds;
-
-                // "mm" is the minutes part only (0–59), so a run of 65 min 3 s shows "05:03".
-                ElapsedDisplay = _stopwatch.Elapsed.ToString("mm\\:ss");
-
-                if (timeLimit > 0 && timeLimit < 100000)
-                {
-                    // Capped at 99 so the bar never shows complete while the solver is still
-                    // running. With a 10 s limit, 12 s elapsed gives 120, shown as 99. A limit
-                    // outside the range above zero and below 100000 leaves the bar where it was.
-                    ProgressPercentage = Math.Min(99.0, _stopwatch.Elapsed.TotalSeconds / timeLimit * 100);
-                }
-            };
-
-            _timer.Start();
-
-            try
-            {
-                var skillMixRules = _context.Set<SkillMixRule>().ToList();
-                var departmentMonthlyHolidays = _context.Set<DepartmentMonthlyHoliday>().ToList();
-                var staffShiftLimitRules = _context.Set<StaffShiftLimitRule>().ToList();
-                var consecutiveLimitRules = _context.Set<ConsecutiveLimitRule>().ToList();
-                var fairnessRules = _context.Set<FairnessRule>().ToList();
-                var sequenceRules = _context.Set<ShiftSequenceConstraintRule>().ToList();
-
-                var progressLock = new object();
-                // MinValue makes the first progress report always pass the 200 ms throttle.
-                var lastUpdateTime = System.DateTime.MinValue;
-
-                // Progress update acton
-                Action<FineShift.Application.Services.SolverProgressInfo>
-                    onProgress = info =>
-                    {
-                        lock (progressLock)
-                        {
-                            // The solver can report from a worker thread, so the time check and
-                            // the stamp update happen together under the lock; otherwise two
-                            // reports could both pass. Reports arriving within 200 ms of the last
-                            // accepted one are dropped.
-                            if ((DateTime.Now - lastUpdateTime).TotalMilliseconds < 200)
-                                return;
-                            lastUpdateTime = DateTime.Now;
-                        }
-
-                        // BeginInvoke moves the property updates onto the UI thread without making
-                        // the solver wait for them.
-                        System.Windows.Application.Current.Dispatcher.BeginInvoke(new System.Action(() =>
-                        {
-                            PenaltyScore = info.PenaltyScore;
-                            CurrentBranches = info.Branches;
-                            CriticalViolationCount = info.CriticalViolations;
-                            WarnViolationCount = info.WarnViolations;
-                            HasEvaluationResult = true;
-                        }));
-                    };
-
-                List<ShiftResult> results = null;
-                long penaltyScore = 0;
-
-                // Running the solver off the UI thread keeps the dispatcher free, so the timer
-                // keeps ticking and progress posts are applied during the run.
-                await Task.Run(() =>
-                {
-                    var solver = new ShiftSolverService();
-
-                    (results, penaltyScore) = solver.Generate(
-                      startDate, daysInMonth, staffList, shiftTypes, demands,
-                      prevData, preDefines, holidays,
-                        combinationRules, staffConstraints, skillMixRules,
-                        departmentMonthlyHolidays, staffShiftLimitRules, allStaffHolidayRules,
-                        consecutiveLimitRules, fairnessRules, sequenceRules, nextDayRules,
-                       timeLimit, () => _isGenerationCancelled, onProgress
-                    );
-
-                });
-            }
-            catch (Exception ex)
-            {
-                MessageBox.Show($"Generation Error: {ex.Message}");
-            }
-            finally
-            {
-                // This runs after success, error or cancellation, so the timer never outlives the
-                // run. The final elapsed time keeps fractions of a second, unlike the whole-second
-                // ElapsedSeconds.
-                _stopwatch.Stop();
-                _timer?.Stop();
-                CompletionElapsedSeconds = _stopwatch.Elapsed.TotalSeconds;
-
-                IsGenerationModalOpen = false;
-                LoadHistories();
-            }
-        }
-
+        /// <summary>
+        /// Marks the selected draft adopted and the department's other drafts of that month not
+        /// adopted; the adopted draft is what the next month reads as its previous days.
+        /// </summary>
         [RelayCommand]
-        private void Adopt() { }
+        private void Adopt()
+        {
+            if (SelectedHistory == null) return;
+
+            int historyId = SelectedHistory.Id;
+            foreach (var h in App.DbContext.ShiftHistories
+                .Where(h => h.DepartmentId == SelectedDepartmentId && h.Year == SelectedYear && h.Month == SelectedMonth).ToList())
+            {
+                h.IsAdopted = h.Id == historyId;
+            }
+            App.DbContext.SaveChanges();
+            // Reloading shows the new marks in the draft list and sets IsAdopted.
+            LoadHistories();
+            StatusMessage = $"✅ 「{SelectedHistory.Label}」を採用しました。";
+        }
 
         [RelayCommand]
         private void ExportCsv()
@@ -295,7 +413,7 @@ namespace FineShift.UI.ViewModels
 
                     // Day headers
                     foreach (var h in DayHeaders)
-                        headerCols.Add(h.Label);
+                        headerCols.Add(h.Replace("\n", " "));
 
                     lines.Add(string.Join(",", headerCols));
 
@@ -304,14 +422,14 @@ namespace FineShift.UI.ViewModels
                     {
                         var cols = new List<string>();
                         // Name + Stats (e.g. "Name (1/0/3)")
-                        cols.Add($"{row.StaffName} ({row.StatsDisplay})");
-                        cols.Add(row.IsSummaryRow ? row.RowLabel : "シフト");
+                        cols.Add($"{row.StaffName} ({string.Join("/", row.SummaryCounts.Select(c => c.Count))})");
+                        cols.Add(row.IsSummaryRow ? row.StaffName : "シフト");
 
                         foreach (var cell in row.Days)
                         {
-                            // Null shift names become empty cells so each row keeps the header's
-                            // column count.
-                            cols.Add(cell.ShiftName ?? "");
+                            // A day with no shift is an empty abbreviation, so each row keeps the
+                            // header's column count.
+                            cols.Add(cell.Abbreviation);
                         }
 
                         lines.Add(string.Join(",", cols));
@@ -333,9 +451,9 @@ namespace FineShift.UI.ViewModels
             if (SelectedHistory != null)
             {
                 // Attach makes the context track this instance so the toggled IsLocked is saved.
-                _context.ShiftHistories.Attach(SelectedHistory);
+                App.DbContext.ShiftHistories.Attach(SelectedHistory);
                 SelectedHistory.IsLocked = !SelectedHistory.IsLocked;
-                _context.SaveChanges();
+                App.DbContext.SaveChanges();
                 UpdateLockStatus();
             }
         }
@@ -343,115 +461,18 @@ namespace FineShift.UI.ViewModels
         [RelayCommand]
         private void ShowViolationDetails()
         {
-            var viewModel = new ViolationDetailsViewModel(CalendarRows);
-
-            var window = new Views.ViolationDetailsWindow();
-            window.DataContext = viewModel;
+            // The dialog lists the alerts of the last rule check with its three figures.
+            var window = new Views.ViolationDetailDialog(_currentAlerts, ComplianceRate, CriticalViolationCount, WarnViolationCount);
+            window.Owner = System.Windows.Application.Current.MainWindow;
 
             window.ShowDialog();
         }
 
+        /// <summary>
+        /// DashboardView sends { staffId, date, shiftTypeId } for the clicked cell.
+        /// </summary>
         [RelayCommand]
-        private async Task ChangeShift(object? param)
-        {
-            if (param is not ShiftResult res) {
-
-                return;
-            }
-
-            if (SelectedHistory == null) 
-            { 
-                MessageBox.Show("History not selected."); 
-                return; 
-            }
-
-            var dialog = new FineShift.UI.Views.ShiftSelectionDialog();
-            if (dialog.ShowDialog() == true)
-            {
-                var selectedShift = dialog.SelectedShift;
-                if (selectedShift != null)
-                {
-                    // Update DB
-                    if (selectedShift.Id == -1) 
-                    {
-                         // No shift (Clear)
-                         var dayToDelete = res.Day;
-                         var staffId = res.StaffId;
-                         var histId = SelectedHistory.Id;
-                         
-                         var items = _context.ShiftResults.Where(x => x.ShiftHistoryId == histId && x.StaffId == staffId && x.Day == dayToDelete);
-                         _context.ShiftResults.RemoveRange(items);
-                         _context.SaveChanges();
-                         
-                         foreach (var row in CalendarRows)
-                         {
-                             if (!row.IsSummaryRow && row.StaffId == staffId)
-                             {
-                                 // Days is zero-based with day 1 first, so day N is at index N-1.
-                                 var cell = row.Days[dayToDelete - 1];
-                                 cell.ShiftName = "N"; // Default Rest
-                             }
-                         }
-
-                         // Re-solve immediately (Locking keeps this change)
-                         await _shiftSolverService.ResolveMonthAsync(SelectedHistory.Id);
-
-                         // Update Time limit display
-                         _context.Entry(SelectedHistory).Reload();
-                         // Reload re-reads the history row from the database, so values written by
-                         // the re-solve replace the cached ones.
-                         TimeLimitDisplay = $"{SelectedHistory.ElapsedTimeSeconds}s / {_context.Constraints.FirstOrDefault()?.TimeLimitSeconds ?? 10}s";
-
-                         // Rebuilds every cell from the database, not just the edited one.
-                         LoadCalendar(SelectedHistory.Id);
-
-                         
-                         return;
-                    }
-
-                    // Null means the cell had no stored shift in this history.
-                    var result = _context.ShiftResults
-                        .FirstOrDefault(x => x.ShiftHistoryId == SelectedHistory.Id && x.StaffId == res.StaffId && x.Day == res.Day);
-                    
-                    // The new row's Date comes from the selected year and month, not from the
-                    // history, so the edited history must belong to that month.
-                    if (result == null)
-                    {
-                        // New creation
-                        result = new ShiftResult
-                        {
-                            ShiftHistoryId = SelectedHistory.Id,
-                            StaffId = res.StaffId,
-                            Day = res.Day,
-                            Date = new DateTime(SelectedYear, SelectedMonth, res.Day),
-                            ShiftTypeId = selectedShift.Id,
-                            ShiftType = selectedShift
-                        };
-                        _context.ShiftResults.Add(result);
-                    }
-                    else
-                    {
-                        // Update existing
-                        result.ShiftTypeId = selectedShift.Id;
-                        result.ShiftType = selectedShift; // Helper for UI update if needed, although we refresh vm
-                    }
-
-                    // 1. Save the chosen shift
-                    _context.SaveChanges();
-
-                    // 2. Re-solve Immediately (Shift is necessarily locked to the chosen shift)
-                    // This ensures other staff fill the gaps / rebalance costs around this change
-                    await _shiftSolverService.ResolveMonthAsync(SelectedHistory.Id);
-                    
-                    // Update Time limit display
-                    _context.Entry(SelectedHistory).Reload();
-                    TimeLimitDisplay = $"{SelectedHistory.ElapsedTimeSeconds}s / {_context.Constraints.FirstOrDefault()?.TimeLimitSeconds ?? 10}s";
-
-                    // 3. UI Refresh
-                    LoadCalendar(SelectedHistory.Id);
-                }
-            }
-        }
+        private Task ChangeShift(object? param) => ToggleShiftTypeAsync(param!);
 
         [RelayCommand]
         private void DeleteHistory(ShiftHistory? history)
@@ -462,8 +483,8 @@ namespace FineShift.UI.ViewModels
 
             if (MessageBox.Show($"Delete history '{historyToDelete.Label}' ?", "Confirm", MessageBoxButton.YesNo) == MessageBoxResult.Yes)
             {
-                _context.ShiftHistories.Remove(historyToDelete);
-                _context.SaveChanges();
+                App.DbContext.ShiftHistories.Remove(historyToDelete);
+                App.DbContext.SaveChanges();
                 // Clearing the selection runs OnSelectedHistoryChanged, which empties the calendar
                 // and resets the scores.
                 if (SelectedHistory == historyToDelete)
