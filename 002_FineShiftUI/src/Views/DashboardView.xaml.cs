@@ -485,9 +485,12 @@ namespace FineShift.UI.Views
 
     public class DemandShortfallToOverlayConverter : System.Windows.Data.IValueConverter
     {
+        // 人員不足日のセルに重ねる半透明の赤
+        private static readonly Brush _shortfallBrush = (Brush)new SolidColorBrush(System.Windows.Media.Color.FromArgb(80, 244, 67, 54)).GetAsFrozen();
+
         public object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
         {
-            return Brushes.Transparent;
+            return value is true ? _shortfallBrush : Brushes.Transparent;
         }
         public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture) => throw new NotSupportedException();
     }
