@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using FineShift.Core.Entities;
 
 namespace FineShift.UI
@@ -28,6 +30,19 @@ namespace FineShift.UI
                     WindowSettings.SaveSelectedDepartmentId(value);
                 }
             }
+        }
+
+        /// <summary>
+        /// The saved department while it is still listed, else the first listed one, which then
+        /// becomes the saved one; null when no department is listed.
+        /// </summary>
+        public int? ResolveDepartmentId(IList<Department> departments)
+        {
+            if (SelectedDepartmentId.HasValue && departments.Any(d => d.Id == SelectedDepartmentId.Value))
+                return SelectedDepartmentId;
+            if (departments.Count == 0) return null;
+            SelectedDepartmentId = departments[0].Id;
+            return SelectedDepartmentId;
         }
 
         private AppState()

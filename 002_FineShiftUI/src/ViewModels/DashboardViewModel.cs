@@ -185,15 +185,7 @@ namespace FineShift.UI.ViewModels
             // drafts; the department from AppState is kept only if it still exists.
             _selectedYear = AppState.Instance.SelectedYear;
             _selectedMonth = AppState.Instance.SelectedMonth;
-            if (AppState.Instance.SelectedDepartmentId.HasValue && AvailableDepartments.Any(d => d.Id == AppState.Instance.SelectedDepartmentId.Value))
-            {
-                _selectedDepartmentId = AppState.Instance.SelectedDepartmentId.Value;
-            }
-            else if (AvailableDepartments.Count > 0)
-            {
-                _selectedDepartmentId = AvailableDepartments[0].Id;
-                AppState.Instance.SelectedDepartmentId = _selectedDepartmentId;
-            }
+            _selectedDepartmentId = AppState.Instance.ResolveDepartmentId(AvailableDepartments) ?? _selectedDepartmentId;
             OnPropertyChanged(nameof(SelectedYear));
             OnPropertyChanged(nameof(SelectedMonth));
             OnPropertyChanged(nameof(SelectedDepartmentId));

@@ -40,15 +40,7 @@ namespace FineShift.UI.ViewModels
             // The department from AppState is reused only if it is still in the loaded list.
             // Otherwise the first department is used and written back to AppState. With no
             // departments at all, the id stays 0.
-            if (AppState.Instance.SelectedDepartmentId.HasValue && AvailableDepartments.Any(d => d.Id == AppState.Instance.SelectedDepartmentId.Value))
-            {
-                _selectedDepartmentId = AppState.Instance.SelectedDepartmentId.Value;
-            }
-            else if (AvailableDepartments.Count > 0)
-            {
-                _selectedDepartmentId = AvailableDepartments[0].Id;
-                AppState.Instance.SelectedDepartmentId = _selectedDepartmentId;
-            }
+            _selectedDepartmentId = AppState.Instance.ResolveDepartmentId(AvailableDepartments) ?? _selectedDepartmentId;
 
             BuildCalendar();
         }
@@ -86,15 +78,7 @@ namespace FineShift.UI.ViewModels
             _selectedYear = AppState.Instance.SelectedYear;
             _selectedMonth = AppState.Instance.SelectedMonth;
 
-            if (AppState.Instance.SelectedDepartmentId.HasValue && AvailableDepartments.Any(d => d.Id == AppState.Instance.SelectedDepartmentId.Value))
-            {
-                _selectedDepartmentId = AppState.Instance.SelectedDepartmentId.Value;
-            }
-            else if (AvailableDepartments.Count > 0)
-            {
-                _selectedDepartmentId = AvailableDepartments[0].Id;
-                AppState.Instance.SelectedDepartmentId = _selectedDepartmentId;
-            }
+            _selectedDepartmentId = AppState.Instance.ResolveDepartmentId(AvailableDepartments) ?? _selectedDepartmentId;
             // The backing fields were set directly above, so bindings get no change notification
             // unless it is raised here.
             OnPropertyChanged(nameof(SelectedYear));
