@@ -108,9 +108,7 @@ namespace FineShift.UI.ViewModels
                     var s = summarySettings[i];
                     // Malformed or negative ids in the comma list become -1 and are dropped, so a
                     // bad entry matches no shift type instead of throwing.
-                    var targetIds = s.TargetShiftTypeIds.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries)
-                                       .Select(idStr => int.TryParse(idStr, out int id) ? id : -1)
-                                       .Where(id => id >= 0).ToHashSet();
+                    var targetIds = ParseSummaryTargetIds(s);
 
                     bool isOldMatch = targetIds.Contains(oldTypeId);
                     bool isNewMatch = targetIds.Contains(newTypeId);

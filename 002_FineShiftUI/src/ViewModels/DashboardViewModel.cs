@@ -250,10 +250,7 @@ namespace FineShift.UI.ViewModels
                 .Where(s => s.DepartmentId == SelectedDepartmentId)
                 .OrderBy(s => s.SortOrder).ThenBy(s => s.Id)
                 .ToList();
-            // Parsed as ToggleShiftTypeAsync does: malformed or negative ids match no shift type.
-            var summaryTargets = summarySettings.Select(s => s.TargetShiftTypeIds.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries)
-                .Select(idStr => int.TryParse(idStr, out int id) ? id : -1)
-                .Where(id => id >= 0).ToHashSet()).ToList();
+            var summaryTargets = summarySettings.Select(ParseSummaryTargetIds).ToList();
 
             var rows = new List<ShiftRowItem>();
             foreach (var staff in staffList)
@@ -310,6 +307,15 @@ namespace FineShift.UI.ViewModels
 
             ApplyEvaluation(CheckHistory(App.DbContext, historyId, SelectedDepartmentId, SelectedYear, SelectedMonth));
         }
+
+        /// <summary>
+        /// The shift type ids a summary setting counts; malformed or negative ids in the comma list
+        /// are dropped, so a bad entry matches no shift type instead of throwing.
+        /// </summary>
+        private static HashSet<int> ParseSummaryTargetIds(ShiftSummarySetting setting) =>
+            setting.TargetShiftTypeIds.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries)
+                .Select(idStr => int.TryParse(idStr, out int id) ? id : -1)
+                .Where(id => id >= 0).ToHashSet();
 
         private void UpdateLockStatus()
         {
