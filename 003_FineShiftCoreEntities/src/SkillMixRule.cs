@@ -25,6 +25,6 @@ namespace FineShift.Core.Entities
         public int Priority { get; set; } = 10;
 
         // 優先度10以上をハード制約とみなす
-        public bool IsHardConstraint { get => Priority >= 10; set => Priority = value ? 10 : 5; }
+        public bool IsHardConstraint { get => Priority >= 10; set { if (value != (Priority >= 10)) Priority = value ? 10 : 5; } }
     }
 }

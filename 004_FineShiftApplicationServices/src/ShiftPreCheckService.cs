@@ -384,19 +384,19 @@ namespace FineShift.Application.Services
                     if (d.MinCount <= 0) continue;
 
                     bool isNextDayBefore = false;
+                    var nextApply = string.IsNullOrWhiteSpace(d.ApplyDays) ? new List<string>() : d.ApplyDays.Split(',').Select(x => x.Trim()).ToList();
                     if (i < daysInMonth - 1)
                     {
                         var nextDate = date.AddDays(1);
                         var nextIsHoliday = holidays.Any(h => h.Date.Date == nextDate.Date);
                         var nextDow = nextDate.DayOfWeek.ToString().Substring(0, 3);
-                        var nextApply = string.IsNullOrWhiteSpace(d.ApplyDays) ? new List<string>() : d.ApplyDays.Split(',').Select(x => x.Trim()).ToList();
                         if (nextApply.Contains("Before" + nextDow)) isNextDayBefore = true;
                         if (nextIsHoliday && nextApply.Contains("BeforeHoliday")) isNextDayBefore = true;
                     }
 
                     // A demand is checked if its pattern names this day's label, or if a "Before…"
                     // entry matches the next day.
-                    if ((d.ApplyDays == null || !d.ApplyDays.Contains(dow)) && !isNextDayBefore) continue;
+                    if (!nextApply.Contains(dow) && !isNextDayBefore) continue;
                     var targetIds = (d.TargetShiftTypeIds ?? "").Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries)
                                         .Select(x => int.TryParse(x.Trim(), out var id) ? id : -1)
                                         .Where(id => id >= 0).ToList();

@@ -76,6 +76,7 @@ namespace FineShift.Application.Services
                 {
                     // 翌日が休日かどうか、または翌日が曜日指定されていたりするかをチェック
                     bool isPreviousDayTarget = false;
+                    var applyDaysList = string.IsNullOrWhiteSpace(demand.ApplyDays) ? new List<string>() : demand.ApplyDays.Split(',').Select(s => s.Trim()).ToList();
                     // The "Before…" patterns look one day ahead. The last day of the month is
                     // never a previous-day target, because its next day is outside the roster.
                     if (d < daysInMonth - 1)
@@ -83,7 +84,6 @@ namespace FineShift.Application.Services
                         var nextDate = date.AddDays(1);
                         bool isNextDayHoliday = holidays.Any(h => h.Date.Date == nextDate.Date);
                         string nextDayDetail = nextDate.DayOfWeek.ToString().Substring(0, 3);
-                        var applyDaysList = string.IsNullOrWhiteSpace(demand.ApplyDays) ? new List<string>() : demand.ApplyDays.Split(',').Select(s => s.Trim()).ToList();
 
                         // For example, ApplyDays "BeforeSat" makes a Friday a target day.
                         if (applyDaysList.Contains("Before" + nextDayDetail))
@@ -96,9 +96,7 @@ namespace FineShift.Application.Services
                         }
                     }
 
-                    // This is a substring test on the raw ApplyDays text, unlike the trimmed list
-                    // used for the "Before" patterns.
-                    if (demand.ApplyDays.Contains(dayDetail) || isPreviousDayTarget)
+                    if (applyDaysList.Contains(dayDetail) || isPreviousDayTarget)
                     {
                         // Ids that do not parse become -1 and are dropped, so a malformed entry is
                         // ignored rather than failing the check.

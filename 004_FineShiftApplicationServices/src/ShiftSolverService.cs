@@ -299,6 +299,7 @@ namespace FineShift.Application.Services
                 foreach (var demand in demands)
                 {
                     bool isApply = false;
+                    List<string> rules = string.IsNullOrWhiteSpace(demand.ApplyDays) ? new List<string>() : demand.ApplyDays.Split(',').Select(s => s.Trim()).ToList();
                     // "Before…" keys match the day before a given weekday or holiday. The last day
                     // of the month is never checked, because the next day lies outside the month.
                     if (d < daysInMonth - 1)
@@ -306,15 +307,12 @@ namespace FineShift.Application.Services
                         var nextDate = date.AddDays(1);
                         bool isNextDayHoliday = holidays.Any(h => h.Date.Date == nextDate.Date);
                         string nextDayOfWeek = nextDate.DayOfWeek.ToString().Substring(0, 3);
-                        List<string> rules = string.IsNullOrWhiteSpace(demand.ApplyDays) ? new List<string>() : demand.ApplyDays.Split(',').Select(s => s.Trim()).ToList();
 
                         if (rules.Contains("Before" + nextDayOfWeek)) isApply = true;
                         if (isNextDayHoliday && rules.Contains("BeforeHoliday")) isApply = true;
                     }
 
-                    // This is a substring test on the raw ApplyDays string, so "Sat" also matches
-                    // inside an entry such as "BeforeSat". A null ApplyDays throws here.
-                    if (demand.ApplyDays.Contains(dayName) || isApply)
+                    if (rules.Contains(dayName) || isApply)
                     {
                         // 対象者の合計。ShiftDemandなので必要人数を満たさないとペナルティ
                         var workObjects = new List<ILiteral>();

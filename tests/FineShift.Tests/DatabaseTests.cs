@@ -31,6 +31,8 @@ namespace FineShift.Tests
                 db.Staffs.Add(new Staff { Name = "A", DepartmentId = dept.Id, CustomHolidayCount = 9, RestrictWeekendConsecutive = true });
                 db.ShiftHistories.Add(new ShiftHistory { Year = 2025, Month = 6, DepartmentId = dept.Id, CreatedAt = new DateTime(2025, 5, 1), PenaltyScore = 123456789012, IsLocked = true, Label = "案A" });
                 db.ShiftResults.Add(new ShiftResult { HistoryId = 1, StaffId = 1, Date = TestData.Start, ShiftTypeId = 2 });
+                db.SkillMixRules.Add(new SkillMixRule { TargetRoleOrSkill = "リーダー", Priority = 7 });
+                db.SkillMixRules.Add(new SkillMixRule { TargetRoleOrSkill = "夜勤可", Priority = 12 });
                 db.SaveChanges();
             }
 
@@ -43,6 +45,7 @@ namespace FineShift.Tests
                 Assert.Equal(123456789012, history.PenaltyScore);
                 Assert.True(history.IsLocked);
                 Assert.Equal(TestData.Start, db.ShiftResults.Single().Date);
+                Assert.Equal(new[] { 7, 12 }, db.SkillMixRules.OrderBy(r => r.Id).ToList().Select(r => r.Priority));
             }
         }
 

@@ -60,19 +60,21 @@ namespace FineShift.Tests
 
     public class ShiftRuleCheckerServiceTests
     {
-        private static EvaluationResult Check(params int[] dayShiftStaffOnFirstDay)
+        private static EvaluationResult Check(params int[] dayShiftStaffOnFirstDay) => Check(TestData.DailyDemand(2, 3), 2, dayShiftStaffOnFirstDay);
+
+        private static EvaluationResult Check(ShiftDemand demand, int days, params int[] dayShiftStaffOnFirstDay)
         {
             var results = new List<ShiftResult>();
             foreach (var staff in TestData.Staff())
-                for (int d = 0; d < 2; d++)
+                for (int d = 0; d < days; d++)
                     results.Add(new ShiftResult
                     {
                         StaffId = staff.Id, Date = TestData.Start.AddDays(d),
                         ShiftTypeId = d == 1 || dayShiftStaffOnFirstDay.Contains(staff.Id) ? 1 : 2
                     });
 
-            return new ShiftRuleCheckerService().Check(results, TestData.Start, 2, TestData.Staff(),
-                new List<ShiftType> { TestData.Day, TestData.Off }, new List<ShiftDemand> { TestData.DailyDemand(2, 3) },
+            return new ShiftRuleCheckerService().Check(results, TestData.Start, days, TestData.Staff(),
+                new List<ShiftType> { TestData.Day, TestData.Off }, new List<ShiftDemand> { demand },
                 new List<Holiday>(), new List<StaffShiftLimitRule>(), new List<AllStaffHolidayRule>(),
                 new List<ConsecutiveLimitRule>(), new List<DepartmentMonthlyHoliday>(), new List<FairnessRule>(),
                 new List<PreviousMonthData>());
@@ -102,6 +104,18 @@ namespace FineShift.Tests
             Assert.Empty(result.DemandShortfallDates);
             Assert.Equal(100.0, result.ComplianceRate);
             Assert.Equal(0, result.PenaltyScore);
+        }
+
+        [Fact]
+        public void BeforeSatDemandAppliesOnTheFridayAlone()
+        {
+            var demand = TestData.DailyDemand(1, 3);
+            demand.ApplyDays = "BeforeSat";
+
+            // Only the second day (a Tuesday) is worked, so the Friday and Saturday are both empty.
+            var result = Check(demand, 7);
+
+            Assert.Equal(new[] { TestData.Start.AddDays(4) }, result.DemandShortfallDates);
         }
     }
 }

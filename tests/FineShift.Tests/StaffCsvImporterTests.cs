@@ -38,6 +38,17 @@ namespace FineShift.Tests
         }
 
         [Fact]
+        public void ImportOfFourColumnsLeavesTheOptionalOnesAtTheirDefaults()
+        {
+            File.WriteAllText(_path, "StaffNumber,Name,DepartmentId,Roles\nNS001,A,2,リーダー\nNS002,B,3,\n");
+
+            var staffs = new StaffCsvImporter().Import(_path);
+
+            Assert.Equal(2, staffs.Count);
+            Assert.Equal(("A", 2, "リーダー", false, (int?)null), (staffs[0].Name, staffs[0].DepartmentId, staffs[0].Roles, staffs[0].IsHolidayConstraintExcluded, staffs[0].CustomHolidayCount));
+        }
+
+        [Fact]
         public void ImportThrowsOnADepartmentIdThatIsNotANumber()
         {
             File.WriteAllText(_path, "StaffNumber,Name,DepartmentId,Roles,IsHolidayConstraintExcluded,CustomHolidayCount\nNS001,A,病棟,,false,\n");

@@ -20,12 +20,13 @@ namespace FineShift.Infrastructure.Csv
         /// </summary>
         public List<Staff> Import(string filePath)
         {
-            // Setting MissingFieldFound to null makes a missing column leave the record's
-            // initializer value (empty string, 0, false or null) instead of throwing. A present
-            // but unparsable value, such as text in DepartmentId, still throws.
+            // Setting HeaderValidated and MissingFieldFound to null makes a missing column leave the
+            // record's initializer value (empty string, 0, false or null) instead of throwing. A
+            // present but unparsable value, such as text in DepartmentId, still throws.
             var config = new CsvConfiguration(CultureInfo.InvariantCulture)
             {
                 HasHeaderRecord = true,
+                HeaderValidated = null,
                 MissingFieldFound = null
             };
 

@@ -15,12 +15,6 @@ namespace FineShift.UI.Views
         public ModernDialog()
         {
             InitializeComponent();
-            
-            // Material Design のボタン配色で文字が見えなくなるのを防ぐ
-            OkConfirmButton.Foreground = Brushes.White;
-            // Set once here; the confirm path sets the OK foreground again after its colour
-            // changes.
-            SingleOkButton.Foreground = Brushes.White;
         }
 
         private void CancelButton_Click(object sender, RoutedEventArgs e)
@@ -81,7 +75,6 @@ namespace FineShift.UI.Views
                 dlg.DialogIcon.Kind = PackIconKind.InformationVariant;
                 dlg.DialogIcon.Foreground = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#0284C7")); // Sky 600
                 // OkConfirmButton.Background は上書きしない
-                dlg.OkConfirmButton.Foreground = Brushes.White;
             }
 
             SetOwnerAndShow(dlg, owner);
