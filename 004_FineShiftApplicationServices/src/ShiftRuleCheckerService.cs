@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text.RegularExpressions;
 using FineShift.Core.Entities;
 
 namespace FineShift.Application.Services
@@ -1461,10 +1462,21 @@ namespace FineShift.Application.Services
                 CriticalViolationCount = violations.Count(a => a.Severity == "Critical"),
                 WarnViolationCount = violations.Count(a => a.Severity == "Warn"),
                 TotalCheckCount = totalChecks,
-                Alerts = violations.OrderBy(a => a.DateString).ThenBy(a => a.StaffName).ToList(),
+                Alerts = violations.OrderBy(a => AlertDateKey(a.DateString)).ThenBy(a => a.StaffName).ToList(),
                 DemandShortfallDates = shortfallDates,
                 PenaltyScore = penaltyScore
             };
+        }
+
+        /// <summary>
+        /// Orders alerts by the month and day their DateString starts with, so "6/2(火)" comes
+        /// before "6/10(水)"; a month-wide alert ("6月全体") follows that month's days.
+        /// </summary>
+        private static int AlertDateKey(string dateString)
+        {
+            var m = Regex.Match(dateString, @"^(\d+)(?:/(\d+)|月)");
+            if (!m.Success) return int.MaxValue;
+            return int.Parse(m.Groups[1].Value) * 100 + (m.Groups[2].Success ? int.Parse(m.Groups[2].Value) : 99);
         }
     }
 }
