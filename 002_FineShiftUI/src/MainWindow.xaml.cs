@@ -60,7 +60,7 @@ namespace FineShift.UI
 
         /// <summary>
         /// The prompt appears only when no department exists. Any failure here, including a seeding
-        /// error, is swallowed and leaves the window open and empty.
+        /// error, is shown in an error dialog and leaves the window open.
         /// </summary>
         private void CheckAndPromptSampleData()
         {
@@ -102,7 +102,10 @@ namespace FineShift.UI
                     }
                 }
             }
-            catch { }
+            catch (System.Exception ex)
+            {
+                ModernDialog.ShowError("エラー", $"お試しデータの確認・作成に失敗しました:\n{ex.Message}", owner: this);
+            }
         }
 
         /// <summary>

@@ -113,8 +113,11 @@ namespace FineShift.UI
                     settings.IsMaximized = false;
                     settings.Width = window.Width;
                     settings.Height = window.Height;
-                    settings.Top = window.Top;
-                    settings.Left = window.Left;
+                    // A minimized window reports a placeholder far off-screen, so its normal
+                    // position is taken from RestoreBounds.
+                    bool minimized = window.WindowState == WindowState.Minimized;
+                    settings.Top = minimized ? window.RestoreBounds.Top : window.Top;
+                    settings.Left = minimized ? window.RestoreBounds.Left : window.Left;
                 }
 
                 settings.SelectedDepartmentId = AppState.Instance.SelectedDepartmentId;

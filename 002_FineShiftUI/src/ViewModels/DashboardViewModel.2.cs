@@ -35,8 +35,7 @@ namespace FineShift.UI.ViewModels
                 var evalResult = CheckHistory(context, historyId, deptId, selYear, selMonth);
 
                 var dbHistory = context.ShiftHistories.Find(historyId);
-                // If the history row no longer exists, no score is saved, but the screen is still
-                // updated with the new result.
+                // If the history row no longer exists, no score is saved.
                 if (dbHistory != null)
                 {
                     dbHistory.PenaltyScore = evalResult.PenaltyScore;
@@ -46,15 +45,13 @@ namespace FineShift.UI.ViewModels
                 // UIパネルをリアルタイム更新するためディスパッチャーを介す
                 System.Windows.Application.Current.Dispatcher.Invoke(() =>
                 {
+                    // The screen is updated only while the re-checked plan is still shown, since
+                    // the user may have switched plan, department or month while the check ran.
+                    if (SelectedHistory == null || SelectedHistory.Id != historyId) return;
+
                     ApplyEvaluation(evalResult);
                     PenaltyScore = evalResult.PenaltyScore;
-
-                    // The selected history is updated only when it is the one just re-checked,
-                    // since the user may have switched plans while the check ran.
-                    if (SelectedHistory != null && SelectedHistory.Id == historyId)
-                    {
-                        SelectedHistory.PenaltyScore = evalResult.PenaltyScore;
-                    }
+                    SelectedHistory.PenaltyScore = evalResult.PenaltyScore;
 
                     // F1 shows the rate with one decimal, e.g. 97.456 becomes 97.5.
                     StatusMessage = $"✏️ 変更を反映しました（適合率: {ComplianceRate:F1}% / ペナルティ: {PenaltyScore}pt）";

@@ -69,8 +69,8 @@ namespace FineShift.UI.ViewModels
                 string newColorCode = newType?.ColorCode ?? "#FF607D8B";
                 string newTextColorCode = newType?.TextColorCode ?? "#FFFFFFFF";
 
-                // The grid is updated before the save and is not rolled back if saving fails. The
-                // catch below only reports the error.
+                // The grid is updated before the save. If saving fails, the catch below drops the
+                // failed changes and rebuilds the grid from the stored rows.
                 targetCell.ShiftTypeId = newTypeId;
                 targetCell.Abbreviation = newAbbr;
                 targetCell.ColorCode = newColorCode;
@@ -199,6 +199,15 @@ namespace FineShift.UI.ViewModels
             catch (Exception ex)
             {
                 StatusMessage = $"❌ 変更エラー: {ex.Message}";
+                // The failed changes would stay tracked in the shared context and be written by
+                // the next save, so they are undone before the grid is rebuilt.
+                foreach (var entry in App.DbContext.ChangeTracker.Entries<ShiftResult>().Where(e => e.State != EntityState.Unchanged).ToList())
+                {
+                    if (entry.State == EntityState.Added) { entry.State = EntityState.Detached; continue; }
+                    entry.CurrentValues.SetValues(entry.OriginalValues);
+                    entry.State = EntityState.Unchanged;
+                }
+                if (SelectedHistory != null) LoadCalendar(SelectedHistory.Id);
             }
         }
     }

@@ -155,7 +155,7 @@ public partial class DashboardViewModel : ObservableObject
             {
                 var elapsed = _stopwatch.Elapsed.TotalSeconds;
                 ElapsedSeconds = (int)elapsed;
-                ElapsedDisplay = System.TimeSpan.FromSeconds(elapsed).ToString(@"mm\:ss");
+                ElapsedDisplay = System.TimeSpan.FromSeconds(elapsed).ToString(elapsed >= 3600 ? @"h\:mm\:ss" : @"mm\:ss");
                 // With a time limit the bar shows the share of it used, capped at 99 until the
                 // solver returns; without one the bar is indeterminate.
                 if (timeLimit < 100000.0) ProgressPercentage = Math.Min(99.0, elapsed / timeLimit * 100);

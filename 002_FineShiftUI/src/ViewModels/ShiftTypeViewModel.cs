@@ -89,14 +89,17 @@ namespace FineShift.UI.ViewModels
             combo.AddRange(list);
             ShiftTypesForCombo = new ObservableCollection<ShiftType>(combo);
 
-            // 禁止勤務チェック一覧を再構築
+            // 禁止勤務チェック一覧を再構築. The checks are carried over by Id, since after a save
+            // or a move the selection stays the same and its change handler does not run again.
+            var checkedIds = ForbiddenShiftTypeCheckItems.Where(i => i.IsSelected).Select(i => i.Id).ToHashSet();
             ForbiddenShiftTypeCheckItems.Clear();
             foreach (var st in list)
             {
                 ForbiddenShiftTypeCheckItems.Add(new ShiftTypeCheckItem
                 {
                     Id = st.Id,
-                    Name = st.Name
+                    Name = st.Name,
+                    IsSelected = checkedIds.Contains(st.Id)
                 });
             }
         }

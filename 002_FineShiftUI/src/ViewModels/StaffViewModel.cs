@@ -396,9 +396,9 @@ namespace FineShift.UI.ViewModels
             var dbB = App.DbContext.Staffs.Find(b.Id);
             if (dbA == null || dbB == null) return;
 
-            var list = FilterDepartmentId == 0
-                ? App.DbContext.Staffs.OrderBy(s => s.SortOrder).ThenBy(s => s.Id).ToList()
-                : App.DbContext.Staffs.Where(s => s.DepartmentId == FilterDepartmentId).OrderBy(s => s.SortOrder).ThenBy(s => s.Id).ToList();
+            // Every staff member is renumbered, also under a department filter, so the numbers
+            // stay unique across departments and the unfiltered order is kept.
+            var list = App.DbContext.Staffs.OrderBy(s => s.SortOrder).ThenBy(s => s.Id).ToList();
 
             for (int i = 0; i < list.Count; i++)
             {
