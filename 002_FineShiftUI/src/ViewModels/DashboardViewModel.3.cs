@@ -204,7 +204,7 @@ namespace FineShift.UI.ViewModels
                 foreach (var entry in App.DbContext.ChangeTracker.Entries<ShiftResult>().Where(e => e.State != EntityState.Unchanged).ToList())
                 {
                     if (entry.State == EntityState.Added) { entry.State = EntityState.Detached; continue; }
-                    entry.CurrentValues.SetValues(entry.OriginalValues);
+                    if (entry.State == EntityState.Modified) entry.CurrentValues.SetValues(entry.OriginalValues);
                     entry.State = EntityState.Unchanged;
                 }
                 if (SelectedHistory != null) LoadCalendar(SelectedHistory.Id);
