@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using FineShift.Core.Entities; // Core層の絶対パスを指定
+using FineShift.Core.Entities;
 
 namespace FineShift.Application.Services
 {
@@ -58,7 +58,7 @@ namespace FineShift.Application.Services
                                             .ToDictionary(g => g.Key, g => g.ToList());
 
             // ========================================================================
-            // 矛盾1：絶対希望（◎）の職員×日重複（複数勤務の同時確定）チェック
+            // 矛盾：絶対希望（◎）の職員×日重複（複数勤務の同時確定）チェック
             // 同じ日に複数の勤務について◎が重複登録されている場合はエラーとする。
             // ========================================================================
             foreach (var g in preDefinesGroup)
@@ -73,12 +73,12 @@ namespace FineShift.Application.Services
                 string sName = staff?.Name ?? $"ID:{g.Key.StaffId}";
                 string shiftNames = string.Join("」と「", reqs.Select(p =>
                     shiftTypeMap.TryGetValue(p.ShiftTypeId, out var st) ? st.Name : $"ID:{p.ShiftTypeId}").Distinct());
-                result.CriticalErrors.Add($"❌ {sName} さん: {g.Key.Item2:M/d} に複数の勤務（「{shiftNames}」）が絶対希望（◎）として重複登録されています。" +
+                result.CriticalErrors.Add($"❌ {sName} さん: {g.Key.Date:M/d} に複数の勤務（「{shiftNames}」）が絶対希望（◎）として重複登録されています。" +
                     "同じ日に複数の勤務を確定することはできません。どちらか一方の希望を取り消してください。");
             }
 
             // ========================================================================
-            // 矛盾3：絶対希望（◎）の勤務が、その部署での利用不可/職員に許可されていない
+            // 矛盾：絶対希望（◎）の勤務が、その部署での利用不可/職員に許可されていない
             // ========================================================================
             foreach (var pre in preDefines.Where(p => p.IsRequired))
             {
@@ -115,7 +115,7 @@ namespace FineShift.Application.Services
             }
 
             // ========================================================================
-            // 矛盾2：各職員が絶対希望（◎）で登録した勤務が、その日の『役割別勤務制限』で該当役割×勤務として
+            // 矛盾：各職員が絶対希望（◎）で登録した勤務が、その日の『役割別勤務制限』で該当役割×勤務として
             // 禁止されているパターンの検出（当日の曜日/祝日適用パターンに一致する制約のみ）
             // ========================================================================
             foreach (var constraint in staffConstraints.Where(c => !c.IsAllowed))
@@ -169,7 +169,7 @@ namespace FineShift.Application.Services
             }
 
             // ========================================================================
-            // 矛盾3.5：『全員一斉休日ルール』による絶対希望（◎）での出勤バッティング検出
+            // 矛盾：『全員一斉休日ルール』による絶対希望（◎）での出勤バッティング検出
             // （該当日の絶対希望が出勤であれば、休日と出勤が衝突する）
             // ========================================================================
             for (int i = 0; i < daysInMonth; i++)
@@ -207,7 +207,7 @@ namespace FineShift.Application.Services
 
 
             // ========================================================================
-            // 矛盾4：翌日必須ルール（高優先勤務種別）と前月末の状態の整合性チェック
+            // 矛盾：翌日必須ルール（高優先勤務種別）と前月末の状態の整合性チェック
             // （前月末 → 当月1日、および 当月中 → その翌日 の両方を検出対象とする）
             // ========================================================================
             var lastDayOfPrevMonth = startDate.AddDays(-1);
@@ -367,7 +367,7 @@ namespace FineShift.Application.Services
                 var date = startDate.AddDays(i);
                 bool isHoliday = holidays.Any(h => h.Date.Date == date.Date);
                 string dow = isHoliday ? "Holiday" : date.DayOfWeek.ToString().Substring(0, 3);
-                string trialDowLabel = isHoliday ? "祝" : date.DayOfWeek switch { DayOfWeek.Monday => "月", DayOfWeek.Tuesday => "火", DayOfWeek.Wednesday => "水", DayOfWeek.Thursday => "木", DayOfWeek.Friday => "金", DayOfWeek.Saturday => "土", DayOfWeek.Sunday => "日", _ => "" };
+                string dowLabel = isHoliday ? "祝" : date.DayOfWeek switch { DayOfWeek.Monday => "月", DayOfWeek.Tuesday => "火", DayOfWeek.Wednesday => "水", DayOfWeek.Thursday => "木", DayOfWeek.Friday => "金", DayOfWeek.Saturday => "土", DayOfWeek.Sunday => "日", _ => "" };
 
                 // Each staff member's required shift for the day is reduced to one shift type,
                 // taken from the first required request.
@@ -376,34 +376,34 @@ namespace FineShift.Application.Services
                                        .ToDictionary(g => g.Key, g => g.First().ShiftTypeId);
 
                 // Staff with a required non-working shift that day cannot fill any demand.
-                var offSts = dayPre.Where(kv => shiftTypeMap.TryGetValue(kv.Value, out var st) && !st.IsWorkingShift).Select(kv => kv.Key).ToHashSet();
+                var offStaffIds = dayPre.Where(kv => shiftTypeMap.TryGetValue(kv.Value, out var st) && !st.IsWorkingShift).Select(kv => kv.Key).ToHashSet();
 
                 foreach (var d in demands)
                 {
                     // A demand with no minimum count can never be short, so it is skipped.
                     if (d.MinCount <= 0) continue;
 
-                    bool isNextDayBefore = false;
-                    var nextApply = string.IsNullOrWhiteSpace(d.ApplyDays) ? new List<string>() : d.ApplyDays.Split(',').Select(x => x.Trim()).ToList();
+                    bool isPreviousDayTarget = false;
+                    var applyDays = string.IsNullOrWhiteSpace(d.ApplyDays) ? new List<string>() : d.ApplyDays.Split(',').Select(x => x.Trim()).ToList();
                     if (i < daysInMonth - 1)
                     {
                         var nextDate = date.AddDays(1);
                         var nextIsHoliday = holidays.Any(h => h.Date.Date == nextDate.Date);
                         var nextDow = nextDate.DayOfWeek.ToString().Substring(0, 3);
-                        if (nextApply.Contains("Before" + nextDow)) isNextDayBefore = true;
-                        if (nextIsHoliday && nextApply.Contains("BeforeHoliday")) isNextDayBefore = true;
+                        if (applyDays.Contains("Before" + nextDow)) isPreviousDayTarget = true;
+                        if (nextIsHoliday && applyDays.Contains("BeforeHoliday")) isPreviousDayTarget = true;
                     }
 
                     // A demand is checked if its pattern names this day's label, or if a "Before…"
                     // entry matches the next day.
-                    if (!nextApply.Contains(dow) && !isNextDayBefore) continue;
+                    if (!applyDays.Contains(dow) && !isPreviousDayTarget) continue;
                     var targetIds = (d.TargetShiftTypeIds ?? "").Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries)
                                         .Select(x => int.TryParse(x.Trim(), out var id) ? id : -1)
                                         .Where(id => id >= 0).ToList();
                     // A demand with no parsable target shift is skipped rather than reported.
                     if (targetIds.Count == 0) continue;
 
-                    var targetIdsStr = string.Join("/", targetIds.Select(id => shiftTypeMap.TryGetValue(id, out var st) ? st.Name : $"ID:{id}"));
+                    var targetNames = string.Join("/", targetIds.Select(id => shiftTypeMap.TryGetValue(id, out var st) ? st.Name : $"ID:{id}"));
 
                     var potential = 0;
                     foreach (var s in staffList)
@@ -411,7 +411,7 @@ namespace FineShift.Application.Services
                         // A candidate must belong to the demand's department and hold its required
                         // roles.
                         if (s.DepartmentId != d.DepartmentId || !ShiftSolverService.HasRole(s.Roles, d.RequiredRoles)) continue;
-                        if (offSts.Contains(s.Id)) continue;
+                        if (offStaffIds.Contains(s.Id)) continue;
 
                         // A staff member already fixed to a working shift counts only if that
                         // shift is one of the demand's targets.
@@ -434,27 +434,27 @@ namespace FineShift.Application.Services
                     // CriticalErrors.
                     if (potential < d.MinCount)
                     {
-                        result.Warnings.Add($"❌ {date:M/d}({trialDowLabel}) [{targetIdsStr}]: 必要 {d.MinCount}名 に対し 可能 {potential}名（不足）");
+                        result.Warnings.Add($"❌ {date:M/d}({dowLabel}) [{targetNames}]: 必要 {d.MinCount}名 に対し 可能 {potential}名（不足）");
                     }
                     else if (potential == d.MinCount)
                     {
-                        result.Warnings.Add($"⚠️ {date:M/d}({trialDowLabel}) [{targetIdsStr}]: 必要 {d.MinCount}名 / 可能 {potential}名（余裕 0名）");
+                        result.Warnings.Add($"⚠️ {date:M/d}({dowLabel}) [{targetNames}]: 必要 {d.MinCount}名 / 可能 {potential}名（余裕 0名）");
                     }
                 }
             }
 
             // ========================================================================
-            // 矛盾5：組合せ設定（優先度10）の絶対希望（◎）との両立不能チェック
+            // 矛盾：組合せ設定（優先度10）の絶対希望（◎）との両立不能チェック
             // 同時配置NGの組合せでは、両者が同じ勤務を◎で登録している日をエラーとする。
             // 同時配置必須の組合せでは、◎の勤務へ配置可能な相手側の職員が1人もいない日をエラーとする。
             // ========================================================================
             foreach (var combo in combinationRules.Where(r => r.Priority >= 10))
             {
-                var shiftsA = ShiftSolverService.ResolveCombinationTargets(staffList, combo.TargetTypeA, combo.StaffIdA, combo.RoleA, combo.DepartmentId);
-                var shiftsB = ShiftSolverService.ResolveCombinationTargets(staffList, combo.TargetTypeB, combo.StaffIdB, combo.RoleB, combo.DepartmentId);
+                var targetsA = ShiftSolverService.ResolveCombinationTargets(staffList, combo.TargetTypeA, combo.StaffIdA, combo.RoleA, combo.DepartmentId);
+                var targetsB = ShiftSolverService.ResolveCombinationTargets(staffList, combo.TargetTypeB, combo.StaffIdB, combo.RoleB, combo.DepartmentId);
                 // If either side resolves to nobody, the rule cannot be violated, so it is
                 // skipped.
-                if (!shiftsA.Any() || !shiftsB.Any()) continue;
+                if (!targetsA.Any() || !targetsB.Any()) continue;
 
                 // Without a specific shift type, the rule covers every working shift.
                 var targetShiftIds = combo.ShiftTypeId.HasValue
@@ -463,8 +463,8 @@ namespace FineShift.Application.Services
 
                 // For targets that are not roles, the label uses the first resolved staff member's
                 // name, falling back to the configured Id.
-                string roleBLabel = !string.Equals(combo.TargetTypeB, "Role", StringComparison.OrdinalIgnoreCase)
-                    ? (shiftsB.FirstOrDefault()?.Name ?? $"ID:{combo.StaffIdB}")
+                string targetBLabel = !string.Equals(combo.TargetTypeB, "Role", StringComparison.OrdinalIgnoreCase)
+                    ? (targetsB.FirstOrDefault()?.Name ?? $"ID:{combo.StaffIdB}")
                     : $"役割「{combo.RoleB}」";
 
                 for (int i = 0; i < daysInMonth; i++)
@@ -473,10 +473,10 @@ namespace FineShift.Application.Services
 
                     if (!combo.IsRequireTogether)
                     {
-                        var problemPairs = new HashSet<(int, int)>();
-                        foreach (var sA in shiftsA)
+                        var checkedPairs = new HashSet<(int, int)>();
+                        foreach (var sA in targetsA)
                         {
-                            foreach (var sB in shiftsB)
+                            foreach (var sB in targetsB)
                             {
                                 // A staff member who falls in both groups is never paired with
                                 // themselves.
@@ -484,7 +484,7 @@ namespace FineShift.Application.Services
                                 // The pair key is ordered so that (A,B) and (B,A) are checked and
                                 // reported only once per day.
                                 var pairKey = sA.Id < sB.Id ? (sA.Id, sB.Id) : (sB.Id, sA.Id);
-                                if (!problemPairs.Add(pairKey)) continue;
+                                if (!checkedPairs.Add(pairKey)) continue;
 
                                 if (preDefinesGroup.TryGetValue((sA.Id, date.Date), out var itemsA) &&
                                     preDefinesGroup.TryGetValue((sB.Id, date.Date), out var itemsB))
@@ -508,7 +508,7 @@ namespace FineShift.Application.Services
                         continue;
                     }
 
-                    foreach (var sA in shiftsA)
+                    foreach (var sA in targetsA)
                     {
                         if (!preDefinesGroup.TryGetValue((sA.Id, date.Date), out var itemsA)) continue;
                         var reqA = itemsA.FirstOrDefault(p => p.IsRequired && targetShiftIds.Contains(p.ShiftTypeId));
@@ -521,7 +521,7 @@ namespace FineShift.Application.Services
                         var isWorking = shiftTypeMap.TryGetValue(shId, out var st) ? st.IsWorkingShift : true;
 
                         // candidatesB に1人以上いるかをチェック
-                        var candidatesB = shiftsB.Where(sB =>
+                        var candidatesB = targetsB.Where(sB =>
                         {
                             if (sB.Id == sA.Id) return false;
                             
@@ -549,8 +549,8 @@ namespace FineShift.Application.Services
                         if (candidatesB.Count == 0)
                         {
                             result.CriticalErrors.Add($"❌ {sA.Name} さん: {date:M/d} に「{shName}」が絶対希望（◎）として登録されており、" +
-                                $"組合せ設定（優先度10）で「{roleBLabel}」との同シフト配置が必須ですが、" +
-                                $"この日に「{shName}」へ配置可能な「{roleBLabel}」の職員が1人もいません（別シフトの絶対希望または未許可）。");
+                                $"組合せ設定（優先度10）で「{targetBLabel}」との同シフト配置が必須ですが、" +
+                                $"この日に「{shName}」へ配置可能な「{targetBLabel}」の職員が1人もいません（別シフトの絶対希望または未許可）。");
                         }
                     }
                 }

@@ -64,7 +64,7 @@ namespace FineShift.Application.Services
             var shiftTypeIndex = shiftTypes.ToDictionary(s => s.Id);
             var staffDict = staffList.ToDictionary(s => s.Id);
 
-            // 1. デマンド（人員配置）ルールチェック
+            // デマンド（人員配置）ルールチェック
             for (int d = 0; d < daysInMonth; d++)
             {
                 var date = startDate.AddDays(d);
@@ -156,13 +156,13 @@ namespace FineShift.Application.Services
                 }
             }
 
-            // 2. 職員ごとの公休数、連続制限、全員休みルール
+            // 職員ごとの公休数、連続制限、全員休みルール
             foreach (var staff in staffList)
             {
                 // 公休数チェックの除外対象はスキップ
                 if (staff.IsHolidayConstraintExcluded) continue;
 
-                // A. 公休数チェック
+                // 公休数チェック
                 int targetHolidays = staff.CustomHolidayCount ?? 
                                      (departmentMonthlyHolidays.FirstOrDefault(dh => dh.DepartmentId == staff.DepartmentId && dh.Year == startDate.Year && dh.Month == startDate.Month)?.HolidayCount ?? 8);
                 
@@ -196,7 +196,7 @@ namespace FineShift.Application.Services
                 }
             }
 
-            // B. 全員休み (AllStaffHolidayRule)
+            // 全員休み (AllStaffHolidayRule)
             for (int d = 0; d < daysInMonth; d++)
             {
                 var date = startDate.AddDays(d);
@@ -232,7 +232,7 @@ namespace FineShift.Application.Services
                 }
             }
 
-            // C. 職員ごと特定シフト制限 (StaffShiftLimitRule)
+            // 職員ごと特定シフト制限 (StaffShiftLimitRule)
             foreach (var rule in staffShiftLimitRules)
             {
                 var targets = staffList.Where(s => s.DepartmentId == rule.DepartmentId).ToList();
@@ -250,7 +250,7 @@ namespace FineShift.Application.Services
                     targets = targets.Where(s => !string.IsNullOrEmpty(s.Roles) && s.Roles.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).Select(sk => sk.Trim()).Contains(rule.TargetSkill.Trim())).ToList();
                 }
 
-                string shiftName = shiftTypeIndex.TryGetValue(rule.ShiftTypeId, out var stName) ? stName.Name : $"ID:{rule.ShiftTypeId}";
+                string shiftName = shiftTypeIndex.TryGetValue(rule.ShiftTypeId, out var stType) ? stType.Name : $"ID:{rule.ShiftTypeId}";
 
                 foreach (var staff in targets)
                 {
@@ -360,9 +360,8 @@ namespace FineShift.Application.Services
                         // The set check applies only when the shift type defines a follow-on shift
                         // for the next day. It uses its own limit, MaxConsecutiveSets, with the
                         // same "at least month length means unlimited" rule.
-                        if (targetSt.NextDayShiftTypeId is int nextDayId && rule.MaxConsecutiveSets < daysInMonth)
+                        if (targetSt.NextDayShiftTypeId is int nextDayTypeId && rule.MaxConsecutiveSets < daysInMonth)
                         {
-                            int nextDayTypeId = nextDayId;
                             int maxSets = rule.MaxConsecutiveSets;
                             // setBools[i] is true when day i holds the rule's shift and day i+1
                             // holds the follow-on shift. Sets that start on the previous month's
@@ -479,7 +478,7 @@ namespace FineShift.Application.Services
                 }
             }
 
-            // d. 連続勤務・連続公休制限チェック
+            // 連続勤務・連続公休制限チェック
             foreach (var staff in staffList)
             {
                 var limitRule = consecutiveLimitRules.FirstOrDefault(r => r.DepartmentId == staff.DepartmentId);
@@ -696,7 +695,7 @@ namespace FineShift.Application.Services
                     }
                 }
 
-                // i. 土日連続出勤の禁止チェック
+                // 土日連続出勤の禁止チェック
                 if (staff.RestrictWeekendConsecutive)
                 {
                     var weekendPairs = new List<(DateTime Sat, DateTime Sun)>();
@@ -782,7 +781,7 @@ namespace FineShift.Application.Services
                 }
             }
 
-            // e. 平準化 (FairnessRule)
+            // 平準化 (FairnessRule)
             foreach (var rule in fairnessRules)
             {
                 // Eligibility needs both department and role. The ShiftTypeCount mode further
@@ -872,7 +871,7 @@ namespace FineShift.Application.Services
                 }
             }
 
-            // f. PreDefined シフト希望（絶対希望休/希望勤務）
+            // PreDefined シフト希望（絶対希望休/希望勤務）
             if (preDefinedShifts != null)
             {
                 foreach (var pd in preDefinedShifts)
@@ -884,8 +883,8 @@ namespace FineShift.Application.Services
                     {
                         totalViolations++;
                         var staff = staffDict.TryGetValue(pd.StaffId, out var s) ? s : null;
-                        string typeName = shiftTypeIndex.TryGetValue(pd.ShiftTypeId, out var sTypeName) ? sTypeName.Name : $"ID:{pd.ShiftTypeId}";
-                        string actualTypeName = shiftTypeIndex.TryGetValue(actualShiftId, out var tTypeName) ? tTypeName.Name : $"ID:{actualShiftId}";
+                        string typeName = shiftTypeIndex.TryGetValue(pd.ShiftTypeId, out var requestedType) ? requestedType.Name : $"ID:{pd.ShiftTypeId}";
+                        string actualTypeName = shiftTypeIndex.TryGetValue(actualShiftId, out var actualType) ? actualType.Name : $"ID:{actualShiftId}";
 
                         string severity = pd.IsRequired ? "Critical" : "Warn";
                         string msg = pd.IsRequired ? "【希望休違反 (絶対)】" : "【希望休違反 (できれば)】";
@@ -904,7 +903,7 @@ namespace FineShift.Application.Services
                 }
             }
 
-            // g. スキルミックス (SkillMixRule)
+            // スキルミックス (SkillMixRule)
             if (skillMixRules != null)
             {
                 foreach (var rule in skillMixRules)
@@ -915,12 +914,12 @@ namespace FineShift.Application.Services
                     if (!deptStaffs.Any()) continue;
 
                     // Without a specific shift, any working shift counts toward the minimum.
-                    var workingShiftIds = rule.ShiftTypeId.HasValue 
+                    var targetShiftIds = rule.ShiftTypeId.HasValue 
                         ? new HashSet<int> { rule.ShiftTypeId.Value } 
                         : shiftTypes.Where(st => st.IsWorkingShift).Select(st => st.Id).ToHashSet();
 
-                    string shiftIdName = rule.ShiftTypeId.HasValue
-                        ? (shiftTypeIndex.TryGetValue(rule.ShiftTypeId.Value, out var stTpY) ? stTpY.Name : $"ID:{rule.ShiftTypeId.Value}")
+                    string shiftName = rule.ShiftTypeId.HasValue
+                        ? (shiftTypeIndex.TryGetValue(rule.ShiftTypeId.Value, out var stType) ? stType.Name : $"ID:{rule.ShiftTypeId.Value}")
                         : "何らかの出勤";
 
                     for (int d = 0; d < daysInMonth; d++)
@@ -928,7 +927,7 @@ namespace FineShift.Application.Services
                         var date = startDate.AddDays(d);
                         totalChecks++;
                         
-                        int actualCount = deptStaffs.Count(s => resultIndex.TryGetValue((s.Id, date.Date), out var sId) && workingShiftIds.Contains(sId));
+                        int actualCount = deptStaffs.Count(s => resultIndex.TryGetValue((s.Id, date.Date), out var sId) && targetShiftIds.Contains(sId));
 
                         if (actualCount < rule.MinRequiredCount)
                         {
@@ -938,7 +937,7 @@ namespace FineShift.Application.Services
                             {
                                 StaffName = "（全体）",
                                 DateString = date.ToString("M/d(ddd)"),
-                                Message = $"【スキルミックス違反】[{rule.TargetRoleOrSkill}]展開 {shiftIdName}: 必要{rule.MinRequiredCount}人に対し{actualCount}人しか配置できませんでした。",
+                                Message = $"【スキルミックス違反】[{rule.TargetRoleOrSkill}]展開 {shiftName}: 必要{rule.MinRequiredCount}人に対し{actualCount}人しか配置できませんでした。",
                                 Severity = sev
                             });
                             penaltyScore += (rule.MinRequiredCount - actualCount) * GetPenaltyWeight(rule.Priority);
@@ -947,7 +946,7 @@ namespace FineShift.Application.Services
                 }
             }
 
-            // h. シフト遷移・相性禁止ルール (連続回数判定対応)
+            // シフト遷移・相性禁止ルール
             if (sequenceRules != null && sequenceRules.Any())
             {
                 foreach (var rule in sequenceRules)
@@ -1078,7 +1077,7 @@ namespace FineShift.Application.Services
                 }
             }
 
-            // i. 翌日禁止・翌日必須ルール (ShiftNextDayRule)
+            // 翌日禁止・翌日必須ルール (ShiftNextDayRule)
             if (nextDayRules != null && nextDayRules.Any())
             {
                 foreach (var rule in nextDayRules)
@@ -1194,7 +1193,7 @@ namespace FineShift.Application.Services
                 }
             }
 
-            // j. 職員ごとの勤務形態（施設内許可勤務）違反チェック
+            // 職員ごとの勤務形態（施設内許可勤務）違反チェック
             foreach (var staff in staffList)
             {
                 HashSet<int> allowedIds = null;
@@ -1260,7 +1259,7 @@ namespace FineShift.Application.Services
                 }
             }
 
-            // k. 職員ごとの役割別シフト制限違反チェック (StaffShiftConstraint)
+            // 職員ごとの役割別シフト制限違反チェック (StaffShiftConstraint)
             if (staffConstraints != null && staffConstraints.Any())
             {
                 // Only entries that forbid a shift are checked. IsAllowed entries are not checked
@@ -1383,7 +1382,7 @@ namespace FineShift.Application.Services
                             else
                             {
                                 // 異なる対象同士の相性NG
-                                var checked_pairs = new HashSet<(int, int)>();
+                                var checkedPairs = new HashSet<(int, int)>();
                                 foreach (var sA in targetsA)
                                 {
                                     foreach (var sB in targetsB)
@@ -1391,7 +1390,7 @@ namespace FineShift.Application.Services
                                         if (sA.Id == sB.Id) continue;
 
                                         var pairKey = sA.Id < sB.Id ? (sA.Id, sB.Id) : (sB.Id, sA.Id);
-                                        if (!checked_pairs.Add(pairKey)) continue;
+                                        if (!checkedPairs.Add(pairKey)) continue;
 
                                         if (resultIndex.TryGetValue((sA.Id, date.Date), out var shA) && 
                                             resultIndex.TryGetValue((sB.Id, date.Date), out var shB))

@@ -150,7 +150,7 @@ namespace FineShift.Application.Services
         {
             // A missing callback is replaced by one that never cancels, so the poller can call it
             // unconditionally.
-            var cancellationToken = cancelRequested ?? (() => false);
+            var isCancelRequested = cancelRequested ?? (() => false);
             var hintValues = CreateBaselineShift(startDate, daysInMonth, staffList, shiftTypes, preDefinedShifts, holidays);
 
             var (solverStatus, penaltyScore, workVars, solver, results) = BuildAndSolveOnce(
@@ -159,7 +159,7 @@ namespace FineShift.Application.Services
                 departmentMonthlyHolidays, staffShiftLimitRules, allStaffHolidayRules,
                 consecutiveLimitRules, fairnessRules, sequenceRules ?? new List<ShiftSequenceConstraintRule>(),
                 nextDayRules ?? new List<ShiftNextDayRule>(),
-                maxTimeInSeconds, cancellationToken, onProgress, hintValues, mutationCount: 0);
+                maxTimeInSeconds, isCancelRequested, onProgress, hintValues, mutationCount: 0);
 
             // 解が得られた場合のみ結果とペナルティを採用
             long finalPenalty = long.MaxValue;
@@ -277,17 +277,17 @@ namespace FineShift.Application.Services
                         else
                         {
                             // ソフト制約（希望の近似）
-                            var penalties0 = model.NewIntVar(0, 160, $"penaltyInt_pre_s{pred.StaffId}_d{dayIndex}");
+                            var requestPenalty = model.NewIntVar(0, 160, $"penaltyInt_pre_s{pred.StaffId}_d{dayIndex}");
                             // A requested entry that is not honoured costs a fixed 160, about one
                             // priority-3 weight (10 × 1.8² = 32.4, so 32) times five.
-                            model.Add(penalties0 == (1 - work[(pred.StaffId, dayIndex, pred.ShiftTypeId)]) * 160);
-                            penalties.Add(penalties0);
+                            model.Add(requestPenalty == (1 - work[(pred.StaffId, dayIndex, pred.ShiftTypeId)]) * 160);
+                            penalties.Add(requestPenalty);
                         }
                     }
                 }
             }
 
-            // ★制約1: 曜日限定需要（必要人数の設定に従い不足・オーバー人数ペナルティ）
+            // ★曜日限定需要（必要人数の設定に従い不足・オーバー人数ペナルティ）
             for (int d = 0; d < daysInMonth; d++)
             {
                 var date = startDate.AddDays(d);
@@ -298,7 +298,7 @@ namespace FineShift.Application.Services
 
                 foreach (var demand in demands)
                 {
-                    bool isApply = false;
+                    bool isPreviousDayTarget = false;
                     List<string> rules = string.IsNullOrWhiteSpace(demand.ApplyDays) ? new List<string>() : demand.ApplyDays.Split(',').Select(s => s.Trim()).ToList();
                     // "Before…" keys match the day before a given weekday or holiday. The last day
                     // of the month is never checked, because the next day lies outside the month.
@@ -308,11 +308,11 @@ namespace FineShift.Application.Services
                         bool isNextDayHoliday = holidays.Any(h => h.Date.Date == nextDate.Date);
                         string nextDayOfWeek = nextDate.DayOfWeek.ToString().Substring(0, 3);
 
-                        if (rules.Contains("Before" + nextDayOfWeek)) isApply = true;
-                        if (isNextDayHoliday && rules.Contains("BeforeHoliday")) isApply = true;
+                        if (rules.Contains("Before" + nextDayOfWeek)) isPreviousDayTarget = true;
+                        if (isNextDayHoliday && rules.Contains("BeforeHoliday")) isPreviousDayTarget = true;
                     }
 
-                    if (rules.Contains(dayName) || isApply)
+                    if (rules.Contains(dayName) || isPreviousDayTarget)
                     {
                         // 対象者の合計。ShiftDemandなので必要人数を満たさないとペナルティ
                         var workObjects = new List<ILiteral>();
@@ -348,7 +348,7 @@ namespace FineShift.Application.Services
                             // costs ten times the priority weight. For example, priority 5 (weight
                             // 104) short by 2 people gives 2080. Its upper bound of
                             // staffList.Count limits how much can be filled.
-                            model.Add(LinearExpr.Sum((IEnumerable<ILiteral>)workObjects) + shortfallVar >= demand.MinCount);
+                            model.Add(LinearExpr.Sum(workObjects) + shortfallVar >= demand.MinCount);
                             var penaltyScoreShortfall = model.NewIntVar(0, penaltyWeightShortfall * staffList.Count * 10, $"pShortfall_d{d}_dem{demand.Id}");
                             model.Add(penaltyScoreShortfall == shortfallVar * penaltyWeightShortfall * 10);
                             penalties.Add(penaltyScoreShortfall);
@@ -359,7 +359,7 @@ namespace FineShift.Application.Services
                                 // Staffing above MaxCount costs five times the weight per extra
                                 // person, half the cost of a shortfall. A negative MaxCount
                                 // disables the upper bound.
-                                model.Add(LinearExpr.Sum((IEnumerable<ILiteral>)workObjects) <= demand.MaxCount + excessVar);
+                                model.Add(LinearExpr.Sum(workObjects) <= demand.MaxCount + excessVar);
                                 int penaltyWeightExcess = GetPenaltyWeight(demand.Priority <= 0 ? 10 : demand.Priority);
                                 var penaltyScoreExcess = model.NewIntVar(0, penaltyWeightExcess * staffList.Count * 5, $"pExcess_d{d}_dem{demand.Id}");
                                 model.Add(penaltyScoreExcess == excessVar * penaltyWeightExcess * 5);
@@ -446,7 +446,7 @@ namespace FineShift.Application.Services
                 }
             }
 
-            // 制約3: 部署全員一律・曜日休みの強制割り当て
+            // 部署全員一律・曜日休みの強制割り当て
             for (int d = 0; d < daysInMonth; d++)
             {
                 var date = startDate.AddDays(d);
@@ -468,7 +468,7 @@ namespace FineShift.Application.Services
                             // Exactly one non-working type is forced for every staff member in the
                             // department on matching days. If no non-working type is registered,
                             // the sum is 0 and the model has no solution.
-                            model.Add(LinearExpr.Sum((IEnumerable<ILiteral>)nonWorkBitsAtThisDay) == 1); 
+                            model.Add(LinearExpr.Sum(nonWorkBitsAtThisDay) == 1); 
                         }
                     }
                 }
@@ -988,13 +988,13 @@ namespace FineShift.Application.Services
 
                         for (int i = 0; i < weekendWorkIndicators.Count - 1; i++)
                         {
-                            var sum2 = model.NewIntVar(0, 2, $"sumWeekend_s{staff.Id}_w{i}");
-                            model.Add(sum2 == weekendWorkIndicators[i] + weekendWorkIndicators[i + 1]);
+                            var weekendPairSum = model.NewIntVar(0, 2, $"sumWeekend_s{staff.Id}_w{i}");
+                            model.Add(weekendPairSum == weekendWorkIndicators[i] + weekendWorkIndicators[i + 1]);
                             var over = model.NewIntVar(0, 1, $"overWeekend_s{staff.Id}_w{i}");
                             // Two neighbouring weekends both worked gives a sum of 2, which forces
                             // over to 1 and costs 100000. Each pair of adjacent weekends is
                             // checked once.
-                            model.Add(sum2 - over <= 1);
+                            model.Add(weekendPairSum - over <= 1);
                             var penaltyVar = model.NewIntVar(0, 100000, $"pWeekend_s{staff.Id}_w{i}");
                             model.Add(penaltyVar == over * 100000);
                             penalties.Add(penaltyVar);
@@ -1114,20 +1114,20 @@ namespace FineShift.Application.Services
                                     else
                                     {
                                         // ソフト制約：Aがシフトしているのに、Bが一人もペアになっていなければペナルティ
-                                        var cCombo = model.NewIntVar(0, 1, $"comboReqShort_d{d}_r{rule.Id}_sh{shId}_{sA.Id}");
+                                        var comboShortfall = model.NewIntVar(0, 1, $"comboReqShort_d{d}_r{rule.Id}_sh{shId}_{sA.Id}");
                                         if (listBCandidates.Count == 0)
                                         {
-                                            model.Add(work[(sA.Id, d, shId)] - cCombo <= 0);
+                                            model.Add(work[(sA.Id, d, shId)] - comboShortfall <= 0);
                                         }
                                         else
                                         {
-                                            // cCombo absorbs at most one unit, so an unpaired
+                                            // comboShortfall absorbs at most one unit, so an unpaired
                                             // shift costs exactly one weight.
-                                            model.Add(work[(sA.Id, d, shId)] - cCombo <= LinearExpr.Sum(listBCandidates));
+                                            model.Add(work[(sA.Id, d, shId)] - comboShortfall <= LinearExpr.Sum(listBCandidates));
                                         }
 
                                         var penaltyVar = model.NewIntVar(0, penaltyWeight, $"pComboReq_d{d}_r{rule.Id}_sh{shId}_{sA.Id}");
-                                        model.Add(penaltyVar == cCombo * penaltyWeight);
+                                        model.Add(penaltyVar == comboShortfall * penaltyWeight);
                                         penalties.Add(penaltyVar);
                                     }
                                 }
@@ -1152,17 +1152,17 @@ namespace FineShift.Application.Services
                         var dayName = holidays.Any(h => h.Date.Date == date.Date) ? "Holiday" : dayOfWeek.ToString().Substring(0, 3);
                         var applyDaysList = string.IsNullOrWhiteSpace(c.ApplyDays) ? new List<string>() : c.ApplyDays.Split(',').Select(s => s.Trim()).ToList();
 
-                        bool isApply = false;
+                        bool isPreviousDayTarget = false;
                         if (d < daysInMonth - 1)
                         {
                             var nextDate = date.AddDays(1);
                             bool isNextDayHoliday = holidays.Any(h => h.Date.Date == nextDate.Date);
                             string nextDayOfWeek = nextDate.DayOfWeek.ToString().Substring(0, 3);
-                            if (applyDaysList.Contains("Before" + nextDayOfWeek)) isApply = true;
-                            if (isNextDayHoliday && applyDaysList.Contains("BeforeHoliday")) isApply = true;
+                            if (applyDaysList.Contains("Before" + nextDayOfWeek)) isPreviousDayTarget = true;
+                            if (isNextDayHoliday && applyDaysList.Contains("BeforeHoliday")) isPreviousDayTarget = true;
                         }
 
-                        if (applyDaysList.Contains(dayName) || isApply)
+                        if (applyDaysList.Contains(dayName) || isPreviousDayTarget)
                         {
                             if (!c.IsAllowed)
                             {
@@ -1210,8 +1210,7 @@ namespace FineShift.Application.Services
                         // any working type counts toward the mix.
                         model.Add(LinearExpr.Sum(workSum) + shortfallVar >= rule.MinRequiredCount);
 
-                        var priority = rule.Priority;
-                        int penaltyWeight = GetPenaltyWeight(priority);
+                        int penaltyWeight = GetPenaltyWeight(rule.Priority);
                         var penScore = model.NewIntVar(0, 10000000, $"pMix_r{rule.Id}_d{d}");
                         model.Add(penScore == shortfallVar * penaltyWeight);
                         penalties.Add(penScore);
@@ -1251,7 +1250,7 @@ namespace FineShift.Application.Services
                         }
                         else if (rule.RuleType == "WeekendHoliday")
                         {
-                            var workVars = new List<BoolVar>();
+                            var restVars = new List<BoolVar>();
                             for (int d = 0; d < daysInMonth; d++)
                             {
                                 var date = startDate.AddDays(d);
@@ -1262,12 +1261,12 @@ namespace FineShift.Application.Services
                                     // time off on those days.
                                     foreach (var st in shiftTypes.Where(st => !st.IsWorkingShift))
                                     {
-                                        workVars.Add(work[(staff.Id, d, st.Id)]);
+                                        restVars.Add(work[(staff.Id, d, st.Id)]);
                                     }
                                 }
                             }
-                            if (workVars.Count > 0)
-                                model.Add(sumVar == LinearExpr.Sum(workVars));
+                            if (restVars.Count > 0)
+                                model.Add(sumVar == LinearExpr.Sum(restVars));
                             else
                                 model.Add(sumVar == 0);
                         }
