@@ -74,10 +74,10 @@ namespace FineShift.UI
                     }
 
                     // bool.Parse accepts either casing, which matches the IgnoreCase pattern.
-                    var maxMatch = Regex.Match(json, @"""IsMaximized""\s*:\s*(true|false)", RegexOptions.IgnoreCase);
-                    if (maxMatch.Success)
+                    var isMaximizedMatch = Regex.Match(json, @"""IsMaximized""\s*:\s*(true|false)", RegexOptions.IgnoreCase);
+                    if (isMaximizedMatch.Success)
                     {
-                        data.IsMaximized = bool.Parse(maxMatch.Groups[1].Value);
+                        data.IsMaximized = bool.Parse(isMaximizedMatch.Groups[1].Value);
                     }
 
                     // Only unsigned digits match. A stored null leaves the id unset.

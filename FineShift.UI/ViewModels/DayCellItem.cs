@@ -30,7 +30,7 @@ namespace FineShift.UI.ViewModels
     }
 
     /// <summary>
-    /// ShiftView の個別シフトセルを表す ObservableObject 派生クラス
+    /// DashboardView の個別シフトセルを表す ObservableObject 派生クラス
     /// </summary>
     public partial class DayCellItem : ObservableObject
     {

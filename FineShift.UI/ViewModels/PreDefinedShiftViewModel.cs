@@ -235,7 +235,7 @@ namespace FineShift.UI.ViewModels
     // -------------------------------------------------------------
     // 1. 自動設定条件（必須人数・休暇数）
     // -------------------------------------------------------------
-    public class RuleItemViewModel : ObservableObject
+    public class ShiftDemandItemViewModel : ObservableObject
     {
         public int Id { get; set; }
         public int DepartmentId { get; set; }

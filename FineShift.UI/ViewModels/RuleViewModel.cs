@@ -168,7 +168,7 @@ namespace FineShift.UI.ViewModels
             .Select(v => new FairRuleTypeItem { Value = v, Display = new FairnessRuleItemViewModel { RuleType = v }.RuleTypeLabel }).ToList();
 
         // ===== 一覧 =====
-        [ObservableProperty] private List<RuleItemViewModel> _demands = new();
+        [ObservableProperty] private List<ShiftDemandItemViewModel> _demands = new();
         [ObservableProperty] private List<ShiftNextDayRuleItemViewModel> _nextDayRules = new();
         [ObservableProperty] private List<ShiftSequenceConstraintRuleItemViewModel> _sequenceRules = new();
         [ObservableProperty] private List<CombinationRuleItemViewModel> _combinationRules = new();
@@ -262,7 +262,7 @@ namespace FineShift.UI.ViewModels
         partial void OnSelectedMonthChanged(int value) { AppState.Instance.SelectedMonth = value; LoadMonthlyHoliday(); }
 
         private static ObservableCollection<DayCheckItem> CreateDayItems(int count) =>
-            new(DayKeys.Take(count).Select(k => new DayCheckItem { Key = k, Label = new RuleItemViewModel { ApplyDays = k }.ApplyDaysDisplay }));
+            new(DayKeys.Take(count).Select(k => new DayCheckItem { Key = k, Label = new ShiftDemandItemViewModel { ApplyDays = k }.ApplyDaysDisplay }));
 
         // 「全員」は空文字として保存する（空文字は全スタッフ対象）
         private static string RoleValue(string? role) => role == null || role == AllRoles ? string.Empty : role;
@@ -322,7 +322,7 @@ namespace FineShift.UI.ViewModels
             string ShiftNames(IEnumerable<string> ids) => string.Join(",", ids.Select(s => int.TryParse(s.Trim(), out var id) ? id : -1).Where(id => id >= 0).Select(id => ShiftName(id)));
             string StaffName(int id) => OptionalStaffs.FirstOrDefault(s => s.Id == id)?.Name ?? $"ID:{id}";
 
-            Demands = App.DbContext.ShiftDemands.Where(r => r.DepartmentId == deptId).ToList().Select(r => new RuleItemViewModel
+            Demands = App.DbContext.ShiftDemands.Where(r => r.DepartmentId == deptId).ToList().Select(r => new ShiftDemandItemViewModel
             {
                 Id = r.Id, DepartmentId = r.DepartmentId, ApplyDays = r.ApplyDays, TargetShiftTypeIds = r.TargetShiftTypeIds,
                 ShiftTypeNames = ShiftNames(r.TargetShiftTypeIds.Split(',')), MinCount = r.MinCount, MaxCount = r.MaxCount,
@@ -569,7 +569,7 @@ namespace FineShift.UI.ViewModels
             // The item is the selected row of one of the lists; its entity is found by id.
             object? entity = item switch
             {
-                RuleItemViewModel r => App.DbContext.ShiftDemands.Find(r.Id),
+                ShiftDemandItemViewModel r => App.DbContext.ShiftDemands.Find(r.Id),
                 ShiftNextDayRuleItemViewModel r => App.DbContext.ShiftNextDayRules.Find(r.Id),
                 ShiftSequenceConstraintRuleItemViewModel r => App.DbContext.ShiftSequenceConstraintRules.Find(r.Id),
                 CombinationRuleItemViewModel r => App.DbContext.CombinationRules.Find(r.Id),

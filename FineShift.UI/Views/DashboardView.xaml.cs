@@ -355,11 +355,10 @@ namespace FineShift.UI.Views
             {
                 // Summary column i binds to SummaryCounts[i] on every row, so SummaryHeaders and
                 // each row's SummaryCounts must share the same order.
-                int sum = i;
                 CalendarGrid.Columns.Add(new DataGridTextColumn
                 {
                     Header = vm.SummaryHeaders[i],
-                    Binding = new Binding($"SummaryCounts[{sum}].Count"),
+                    Binding = new Binding($"SummaryCounts[{i}].Count"),
                     Width = 50,
                     IsReadOnly = true,
                     ElementStyle = new Style(typeof(TextBlock))

@@ -55,7 +55,7 @@ namespace FineShift.UI.Views
             dlg.OkConfirmButton.Content = okButtonText;
             dlg.CancelButton.Content = cancelButtonText;
 
-            // デザイン反映 (海外風Soft Pastelテーマに刷新)
+            // デザイン反映
             if (isDanger)
             {
                 // A new brush is built on each call; ConvertFromString throws FormatException if a

@@ -92,7 +92,7 @@ namespace FineShift.UI.Views
                 string[] headerParts = vm.DayHeaders[i].Split('\n');
 
                 // 休日なら色を付けるのはXAMLバインディングが複雑になるので、コードbehindでヘッダーを作る
-                System.Windows.Media.SolidColorBrush headerColor = System.Windows.Media.Brushes.Black;
+                System.Windows.Media.SolidColorBrush headerBrush = System.Windows.Media.Brushes.Black;
                 // A header whose first line is not a number, or a day past the month's end, makes
                 // int.Parse or the DateTime constructor throw and leaves the header black.
                 try 
@@ -102,9 +102,9 @@ namespace FineShift.UI.Views
                     // Holidays and Sundays share red and take priority, so a Saturday holiday is
                     // red rather than blue.
                     if (_holidayDates.Any(h => h.Date == date.Date) || date.DayOfWeek == System.DayOfWeek.Sunday)
-                        headerColor = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(229, 57, 53)); // Red
+                        headerBrush = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(229, 57, 53)); // Red
                     else if (date.DayOfWeek == System.DayOfWeek.Saturday)
-                        headerColor = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(30, 136, 229)); // Blue
+                        headerBrush = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(30, 136, 229)); // Blue
                 }
                 catch { /* 日付解析できない場合は黒固定 */ }
 
@@ -121,7 +121,7 @@ namespace FineShift.UI.Views
                     HorizontalAlignment = HorizontalAlignment.Center,
                     FontSize = 11,
                     FontWeight = FontWeights.Bold,
-                    Foreground = headerColor
+                    Foreground = headerBrush
                 });
 
                 // 下段：曜日文字（[日]などを目立たせる）
@@ -130,7 +130,7 @@ namespace FineShift.UI.Views
                     Text = headerParts.Length > 1 ? headerParts[1] : "",
                     HorizontalAlignment = HorizontalAlignment.Center,
                     FontSize = 10,
-                    Foreground = headerColor
+                    Foreground = headerBrush
                 });
                 
                 // Each day column is 35 wide; with up to 31 days plus the 100-wide name column, a

@@ -68,8 +68,8 @@ namespace FineShift.UI.ViewModels
             var shiftTypes = context.ShiftTypes.AsNoTracking().OrderBy(st => st.SortOrder).ThenBy(st => st.Id).ToList();
             var demands = context.ShiftDemands.AsNoTracking().Where(d => d.DepartmentId == deptId).ToList();
             var holidays = context.Holidays.AsNoTracking().Where(h => h.IsActive).ToList();
-            var rules = context.StaffShiftLimitRules.AsNoTracking().Where(r => r.DepartmentId == deptId).ToList();
-            var allRules = context.AllStaffHolidayRules.AsNoTracking().Where(r => r.DepartmentId == deptId).ToList();
+            var staffShiftLimitRules = context.StaffShiftLimitRules.AsNoTracking().Where(r => r.DepartmentId == deptId).ToList();
+            var allStaffHolidayRules = context.AllStaffHolidayRules.AsNoTracking().Where(r => r.DepartmentId == deptId).ToList();
             var consecutiveRules = context.ConsecutiveLimitRules.AsNoTracking().Where(r => r.DepartmentId == deptId).ToList();
             var deptMonthlyHolidays = context.DepartmentMonthlyHolidays.AsNoTracking().Where(d => d.DepartmentId == deptId).ToList();
             var fairnessRules = context.FairnessRules.AsNoTracking().Where(r => r.DepartmentId == deptId).ToList();
@@ -79,11 +79,11 @@ namespace FineShift.UI.ViewModels
             var daysInMonth = DateTime.DaysInMonth(selYear, selMonth);
             // The window starts 14 days before the month so previous-month data can feed rules
             // that look back across the month boundary.
-            var clampedStart = startDate.AddDays(-14);
+            var prevStartDate = startDate.AddDays(-14);
             var endDate = startDate.AddMonths(1);
 
             var staffIds = staffs.Select(s => s.Id).ToList();
-            var previousMonthData = LoadPreviousMonthData(startDate, clampedStart, staffIds, context, deptId);
+            var previousMonthData = LoadPreviousMonthData(startDate, prevStartDate, staffIds, context, deptId);
             
             var preDefinedShifts = context.PreDefinedShifts.AsNoTracking().Where(p => p.Date >= startDate && p.Date < endDate).ToList();
 
@@ -93,11 +93,10 @@ namespace FineShift.UI.ViewModels
 
             // Department-wide rules plus rules with DepartmentId 0 that name at least one
             // staff member of this department.
-            var combRules = context.CombinationRules.AsNoTracking().Where(r => r.DepartmentId == deptId || (r.DepartmentId == 0 && (staffIds.Contains(r.StaffIdA) || staffIds.Contains(r.StaffIdB)))).ToList();
+            var combinationRules = context.CombinationRules.AsNoTracking().Where(r => r.DepartmentId == deptId || (r.DepartmentId == 0 && (staffIds.Contains(r.StaffIdA) || staffIds.Contains(r.StaffIdB)))).ToList();
 
             var checker = new ShiftRuleCheckerService();
-            var evalResult = checker.Check(results, startDate, daysInMonth, staffs, shiftTypes, demands, holidays, rules, allRules, consecutiveRules, deptMonthlyHolidays, fairnessRules, previousMonthData, skillMixRules, preDefinedShifts, sequenceRules, nextDayRules, staffConstraints: context.StaffShiftConstraints.AsNoTracking().ToList(), combinationRules: combRules);
-            return evalResult;
+            return checker.Check(results, startDate, daysInMonth, staffs, shiftTypes, demands, holidays, staffShiftLimitRules, allStaffHolidayRules, consecutiveRules, deptMonthlyHolidays, fairnessRules, previousMonthData, skillMixRules, preDefinedShifts, sequenceRules, nextDayRules, staffConstraints: context.StaffShiftConstraints.AsNoTracking().ToList(), combinationRules: combinationRules);
         }
 
         /// <summary>

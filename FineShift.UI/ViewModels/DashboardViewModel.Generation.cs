@@ -102,13 +102,13 @@ public partial class DashboardViewModel : ObservableObject
         {
             // Only the first six warnings are listed; e.g. 10 warnings show six lines plus "他 4
             // 件".
-            var criticalWarns = precheck.Warnings.Take(6).ToList();
+            var shownWarnings = precheck.Warnings.Take(6).ToList();
             var moreWarnsText = precheck.Warnings.Count > 6
                 ? $"\n...他 {precheck.Warnings.Count - 6} 件の逼迫箇所があります。"
                 : "";
             var warnMessage = "以下の日程・勤務において、配置可能なスタッフが不足またはギリギリ（余裕0名）です。\n" +
                               "希望休の重複やスキル制限により、解が見つからないか他のルールが犠牲になる可能性があります。\n\n" +
-                              string.Join("\n", criticalWarns) +
+                              string.Join("\n", shownWarnings) +
                               moreWarnsText +
                               "\n\nこのまま最適化計算を続行しますか？";
 
