@@ -594,8 +594,7 @@ namespace FineShift.Application.Services
                                     // when either is absent. The window sums below can therefore
                                     // count sets exactly.
                                     var isPair = model.NewBoolVar($"isSet_s{staff.Id}_r{rule.Id}_d{d}");
-                                    var cons1 = model.Add(isPair == 1);
-                                    cons1.OnlyEnforceIf(new ILiteral[] { work[(staff.Id, d, rule.ShiftTypeId)], work[(staff.Id, d + 1, shiftB)] });
+                                    model.Add(isPair == 1).OnlyEnforceIf(new ILiteral[] { work[(staff.Id, d, rule.ShiftTypeId)], work[(staff.Id, d + 1, shiftB)] });
                                     model.Add(isPair == 0).OnlyEnforceIf(work[(staff.Id, d, rule.ShiftTypeId)].Not());
                                     model.Add(isPair == 0).OnlyEnforceIf(work[(staff.Id, d + 1, shiftB)].Not());
                                     pairVars[d] = isPair;
